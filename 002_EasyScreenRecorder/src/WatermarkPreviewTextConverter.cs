@@ -1,0 +1,24 @@
+using System;
+using System.Globalization;
+
+namespace EasyScreenRecorder
+{
+    /// <summary>
+    /// 水印文字预览转换器：把模板里的 {date} / {time} / {datetime} 替换成当前时间。
+    /// 让 UI 可以直接显示「最终文本」，用户改模板时立刻看到效果。
+    /// </summary>
+    public class WatermarkPreviewTextConverter : OneWayConverter
+    {
+        public override object Convert(object Value, Type TargetType, object Parameter, CultureInfo Culture)
+        {
+            // One timestamp feeds all three tokens so they agree. Replacing "{date}" does not
+            // touch "{datetime}", which has no brace after "date".
+            DateTime Now = DateTime.Now;
+            string S = Value as string ?? "";
+            return S
+                .Replace("{date}", Now.ToString("yyyy-MM-dd"))
+                .Replace("{time}", Now.ToString("HH:mm:ss"))
+                .Replace("{datetime}", Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        }
+    }
+}
