@@ -10,7 +10,8 @@ namespace EasyScreenRecorder
     public class AudioWaveMeter : FrameworkElement
     {
         const int Bars = 5;
-        const double BarWidth = 3.0, Gap = 2.0, MinBar = 3.0;
+        const double Gap = 2.0, MinBar = 3.0;
+        public double BarWidth { get; set; } = 3.0;
         const double SilentLevel = 0.04; // below this, bars are dimmed (no input)
 
         public static readonly DependencyProperty ForegroundProperty =

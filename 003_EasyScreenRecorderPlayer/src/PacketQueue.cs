@@ -2,8 +2,6 @@ using FFmpeg.AutoGen; // https://www.nuget.org/packages/FFmpeg.AutoGen/
 
 namespace EasyScreenRecorder.Player
 {
-    enum PacketKind { Packet, Flush, Eof }
-
     sealed class PacketItem
     {
         public PacketKind Kind;

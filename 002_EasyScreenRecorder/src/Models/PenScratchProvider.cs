@@ -70,14 +70,14 @@ public sealed class PenScratchProvider : ISampleProvider
         _stillSamples = (int)(StillSeconds * SampleRate);
     }
     /// <summary>
-    /// Off only turns the sound off and leaves the active profile unchanged. Any other kind bumps
+    /// None only turns the sound off and leaves the active profile unchanged. Any other kind bumps
     /// the tap serial so Read plays a single tap transient.
     /// </summary>
     public void PenDown(PenSoundKind Kind)
     {
         _kind = (int)Kind;
         _speed = 0;
-        _down = Kind != PenSoundKind.Off;
+        _down = Kind != PenSoundKind.None;
         if (_down)
         {
             Interlocked.Increment(ref _tapSerial);
@@ -110,7 +110,7 @@ public sealed class PenScratchProvider : ISampleProvider
         bool tapped = tap != _seenTap;
         _seenTap = tap;
         PenSoundKind kind = (PenSoundKind)_kind;
-        if (kind != PenSoundKind.Off && kind != _activeKind)
+        if (kind != PenSoundKind.None && kind != _activeKind)
         {
             _activeKind = kind;
             _profile = Profile.For(kind);

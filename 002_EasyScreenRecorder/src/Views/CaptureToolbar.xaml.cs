@@ -20,6 +20,7 @@ using EasyScreenRecorder.ViewModels;
 using EasyScreenRecorder.Views.Overlays;
 using Screen = EasyScreenRecorder.Video.IScreen;
 using Window = System.Windows.Window;
+using CaptureMode = EasyScreenRecorder.Models.CaptureMode;
 
 namespace EasyScreenRecorder.Views {
   /// <summary>

@@ -144,9 +144,9 @@ namespace EasyScreenRecorder.Views
 						break;
 					case ModeCompress:
 						_output = VideoTools.GetCompressOutputPath(_filePath);
-						// A missing or unparsable quality tag falls back to Standard.
+						// A missing or unparsable quality tag falls back to Medium.
 						CompressQuality Q = Enum.TryParse(GetCheckedTag(PanelCompress, "CompressQuality"),
-							out CompressQuality Parsed) ? Parsed : CompressQuality.Standard;
+							out CompressQuality Parsed) ? Parsed : CompressQuality.Medium;
 						await VideoTools.CompressAsync(_filePath, _output, Q,
 							GetChecked(PanelCompress, "CompressHeight", 0), Progress, _cts.Token);
 						break;

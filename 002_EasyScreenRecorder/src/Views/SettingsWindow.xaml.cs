@@ -16,6 +16,7 @@ using System.Windows.Threading;
 using EasyScreenRecorder.Licensing;
 using EasyScreenRecorder.Models;
 using EasyScreenRecorder.ViewModels;
+using EasyScreenRecorder.Loc;
 using Tao.CustomControl;
 
 namespace EasyScreenRecorder.Views
