@@ -1,0 +1,59 @@
+using System;
+using System.Drawing;
+
+namespace EasyScreenRecorder.Video
+{
+    public interface IScreen
+    {
+        Rectangle Rectangle { get; }
+
+        string DeviceName { get; }
+    }
+
+    public interface IWindow
+    {
+        IntPtr Handle { get; }
+
+        bool IsAlive { get; }
+
+        Rectangle Rectangle { get; }
+
+        string Title { get; }
+    }
+
+    /// <summary>What a source provider records: a screen, a window, a region, a camera, or no video.</summary>
+    public interface IVideoItem
+    {
+        string Name { get; }
+
+        /// <summary>The frames of this item, or null when it records no video.</summary>
+        IImageProvider GetImageProvider(bool IncludeCursor);
+    }
+
+    /// <summary>Delivers frames of a fixed size as 32-bit BGRA pixels, top row first.</summary>
+    public interface IImageProvider : IDisposable
+    {
+        int Width { get; }
+
+        int Height { get; }
+
+        /// <summary>Fills Buffer (Width * Height * 4 bytes) with the current frame.</summary>
+        void Capture(byte[] Buffer);
+    }
+
+    public interface IVideoSourceProvider
+    {
+        string Name { get; }
+
+        string Description { get; }
+
+        IVideoItem Source { get; }
+
+        void OnSelect();
+    }
+
+    public interface IVideoWriterProvider
+    {
+        string Name { get; }
+    }
+}
