@@ -1,0 +1,6 @@
+using Xunit;
+
+namespace EasyScreenRecorder.Tests
+{
+    [CollectionDefinition("Global", DisableParallelization = true)] public class GlobalCollection {}
+}
