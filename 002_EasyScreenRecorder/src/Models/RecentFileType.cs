@@ -1,0 +1,13 @@
+namespace EasyScreenRecorder.Models
+{
+    public enum RecentFileType
+    {
+        None,
+        Video,
+        Image,
+        Audio,
+        Gif,
+        CompressedVideo,
+        Other
+    }
+}

@@ -1,0 +1,7 @@
+using Xunit;
+
+namespace EasyScreenRecorder.Tests
+{
+    [CollectionDefinition("Global", DisableParallelization = true)]
+    public class GlobalCollection { }
+}
