@@ -1,0 +1,10 @@
+namespace EasyScreenRecorder.Models
+{
+    public enum ImageFormats
+    {
+        PNG,
+        JPEG,
+        BMP,
+        GIF
+    }
+}
