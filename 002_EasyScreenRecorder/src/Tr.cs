@@ -27,7 +27,7 @@ namespace EasyScreenRecorder
             }
         }
 
-        // Keys used through nameof(Tr.X) and {x:Static Tr.X}; each gives its text.
+        // Keys used through nameof and {x:Static}; each gives its text.
         public static string Ok => Get(nameof(Ok));
         public static string Yes => Get(nameof(Yes));
         public static string No => Get(nameof(No));

@@ -1,0 +1,8 @@
+using Xunit;
+
+namespace EasyScreenRecorder.Tests
+{
+    /// <summary>Tests that touch shared static state run one after another.</summary>
+    [CollectionDefinition("Global", DisableParallelization = true)]
+    public class GlobalCollection { }
+}
