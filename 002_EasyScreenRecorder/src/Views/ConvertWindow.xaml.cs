@@ -226,7 +226,7 @@ namespace EasyScreenRecorder.Views
 				Owner = this
 			};
 			Msg.ShowDialog();
-			if (Msg.WindowResultButton == MessageWindow.MessageResult.Primary)
+			if (Msg.WindowResultButton == MessageWindow.ResultButton.Button1)
 			{
 				// ShowDialog keeps pumping messages, so the conversion may have finished and
 				// cleared _cts while the dialog was open; hence the null check.

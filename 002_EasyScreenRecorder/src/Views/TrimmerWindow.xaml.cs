@@ -369,7 +369,7 @@ namespace EasyScreenRecorder.Views {
             Box.ShowDialog();
             // Button1 is "Yes": the export is cancelled and the window closes. Any other choice
             // keeps the window open.
-            if (Box.WindowResultButton == Tao.CustomControl.WindowResultButton.Button1) _cts?.Cancel();
+            if (Box.WindowResultButton == Tao.Views.MessageWindow.ResultButton.Button1) _cts?.Cancel();
             else E.Cancel = true;
         }
 
