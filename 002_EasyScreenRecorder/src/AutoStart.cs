@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System;
-using System.Reflection;
 
 namespace EasyScreenRecorder
 {
@@ -21,7 +20,7 @@ namespace EasyScreenRecorder
             {
                 // Quoted so a path with spaces stays one argument; "--tray" matches
                 // CmdOptions.Tray.
-                return "\"" + Assembly.GetEntryAssembly()?.Location + "\" --tray";
+                return "\"" + Environment.ProcessPath + "\" --tray";
             }
         }
 

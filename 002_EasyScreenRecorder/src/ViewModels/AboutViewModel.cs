@@ -40,7 +40,7 @@ namespace EasyScreenRecorder.ViewModels
 					if (String.IsNullOrWhiteSpace(A)) return;
 					try
 					{
-						Process.Start(A);
+						ServiceProvider.LaunchFile(new ProcessStartInfo(A));
 					}
 					catch { } // ignore error
 				});

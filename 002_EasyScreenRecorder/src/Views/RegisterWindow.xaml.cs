@@ -155,7 +155,7 @@ namespace EasyScreenRecorder.Views
     {
       try
       {
-        System.Diagnostics.Process.Start(LicenseService.BuyUrl);
+        ServiceProvider.LaunchFile(new System.Diagnostics.ProcessStartInfo(LicenseService.BuyUrl));
       }
       catch
       {
