@@ -1,0 +1,19 @@
+using EasyScreenRecorder.ViewModels;
+
+namespace EasyScreenRecorder
+{
+    /// <summary>
+    /// The application resource "ServiceLocator": windows that are not built by the container
+    /// (CaptureToolbar, the main window) bind to the container's objects through it.
+    /// </summary>
+    public class ServiceLocator
+    {
+        public Settings Settings => ServiceProvider.Get<Settings>();
+
+        public MainViewModel MainViewModel => ServiceProvider.Get<MainViewModel>();
+
+        public RecentViewModel RecentViewModel => ServiceProvider.Get<RecentViewModel>();
+
+        public AboutViewModel AboutViewModel => ServiceProvider.Get<AboutViewModel>();
+    }
+}
