@@ -9,6 +9,19 @@ namespace EasyScreenRecorder.Views {
 
         public TrayIcon() {
             InitializeComponent();
+            Icon = MakeIcon();
+        }
+
+        /// <summary>The program ships no icon file: a plain placeholder drawn here lets the icon show.</summary>
+        private static System.Drawing.Icon MakeIcon()
+        {
+            using var Bitmap = new System.Drawing.Bitmap(32, 32);
+            using (var Graphics = System.Drawing.Graphics.FromImage(Bitmap))
+            {
+                Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                Graphics.FillEllipse(System.Drawing.Brushes.Red, 4, 4, 24, 24);
+            }
+            return System.Drawing.Icon.FromHandle(Bitmap.GetHicon());
         }
 
         /// <summary>
