@@ -155,6 +155,7 @@ namespace EasyScreenRecorder.Views
     {
       try
       {
+        // Shell execute: a plain Process.Start(url) fails on .NET.
         ServiceProvider.LaunchFile(new System.Diagnostics.ProcessStartInfo(LicenseService.BuyUrl));
       }
       catch
