@@ -26,6 +26,8 @@ public partial class MainWindow : AppWindow
     private bool _minimizedForRecording;
     private bool _exiting;
     private bool _releasing;
+    /// <summary>Feeds the sound card's meters from the monitored devices' levels.</summary>
+    private readonly System.Windows.Threading.DispatcherTimer _meterTimer = new() { Interval = TimeSpan.FromMilliseconds(100) };
     /// <summary>
     /// These statics outlive a single window. Release closes this instance, and the next MainWindow
     /// restores the size, maximized state and tab from here.
@@ -86,6 +88,11 @@ public partial class MainWindow : AppWindow
             AppShell.OnMainWindowVisibleChanged(IsVisible);
         };
         StateChanged += (_, _) => UpdatePeakListening();
+        _meterTimer.Tick += (_, _) =>
+        {
+            MicMeter.Push(_audioSource.SelectedMicrophone?.PeakLevel ?? 0);
+            SpeakerMeter.Push(_audioSource.SelectedSpeaker?.PeakLevel ?? 0);
+        };
         System.ComponentModel.PropertyChangedEventHandler onAudioChanged = (_, _) => UpdatePeakListening();
         _settings.Audio.PropertyChanged += onAudioChanged;
         _subscriptions.Add(Disposable(() => _settings.Audio.PropertyChanged -= onAudioChanged));
@@ -152,6 +159,7 @@ public partial class MainWindow : AppWindow
 
     private void OnClosed(object? Sender, EventArgs E)
     {
+        _meterTimer.Stop();
         foreach (var Sub in _subscriptions)
             Sub.Dispose();
         _subscriptions.Clear();
@@ -167,6 +175,19 @@ public partial class MainWindow : AppWindow
                                 && _recordingViewModel.RecorderState.Value == RecorderState.Rec;
         _audioSource.SetMonitoring(Listen && _settings.Audio.RecordMicrophone,
                                Listen && _settings.Audio.RecordSpeaker);
+        _meterTimer.IsEnabled = Listen;
+        if (!Listen)
+        {
+            MicMeter.Reset();
+            SpeakerMeter.Reset();
+        }
+    }
+
+    private void SaveFolderBrowse_Click(object Sender, RoutedEventArgs E)
+    {
+        var Dialog = new Microsoft.Win32.OpenFolderDialog { InitialDirectory = _settings.GetOutputPath() };
+        if (Dialog.ShowDialog(this) == true)
+            _settings.SaveDirectory = Dialog.FolderName;
     }
 
     private void ShowSoundSection_Click(object Sender, RoutedEventArgs E)
@@ -196,7 +217,7 @@ public partial class MainWindow : AppWindow
     private void OnRecorderStateChanged(RecorderState State)
     {
         UpdatePeakListening();
-        if (State == RecorderState.Rec)
+        if (State == RecorderState.Idle)
         {
             // Restores only when this class minimized the window itself, so a minimize done by the
             // user is left alone.
@@ -207,7 +228,7 @@ public partial class MainWindow : AppWindow
                     WindowState = WindowState.Normal;
             }
         }
-        else if (State == RecorderState.Idle && _settings.UI.MinimizeOnRecord
+        else if (State == RecorderState.Rec && _settings.UI.MinimizeOnRecord
                  && IsVisible && WindowState != WindowState.Minimized)
         {
             _minimizedForRecording = true;
