@@ -41,6 +41,7 @@ namespace EasyScreenRecorder.Views {
 
             UpdateRangeUi();
             UpdatePlayState();
+            Mode_Checked(null, null);
         }
 
         #region 状态
@@ -280,7 +281,7 @@ namespace EasyScreenRecorder.Views {
 
         private void Mode_Checked(object Sender, RoutedEventArgs E) {
             // RadioFast is checked in XAML and raises Checked during InitializeComponent, before
-            // TxtModeHint exists.
+            // TxtModeHint exists; the constructor shows the first hint.
             if (TxtModeHint == null) return;
             TxtModeHint.Text = Tr.Get(RadioPrecise.IsChecked.GetValueOrDefault() ? "TrimModePreciseHint" : "TrimModeFastHint");
         }
