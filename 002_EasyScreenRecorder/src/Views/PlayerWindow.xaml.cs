@@ -31,9 +31,16 @@ namespace EasyScreenRecorder.Views
             Closed += (S, E) => { _timer.Stop(); Media.Close(); };
         }
 
-        /// <summary>Opens the file in a new player window and starts playing it.</summary>
+        /// <summary>Opens the file in a new player window and starts playing it; any thread may call it.</summary>
         public static void Open(string FileName)
         {
+            // The after-recording action may come from the recorder's thread; windows live on the UI thread.
+            var App = Application.Current;
+            if (App != null && !App.Dispatcher.CheckAccess())
+            {
+                App.Dispatcher.Invoke(() => Open(FileName));
+                return;
+            }
             if (string.IsNullOrWhiteSpace(FileName) || !File.Exists(FileName))
             {
                 ServiceProvider.MessageProvider.ShowError(Tr.Get("FileMissing"));
