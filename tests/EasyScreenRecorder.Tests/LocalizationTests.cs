@@ -76,8 +76,8 @@ namespace EasyScreenRecorder.Tests
                         depth += "([".IndexOf(code[i]) >= 0 ? 1 : ")]".IndexOf(code[i]) >= 0 ? -1 : 0;
                     keys.AddRange(Regex.Matches(code.Substring(start, i - start), @"(?<!\$)""(\w+)""").Select(K => K.Groups[1].Value));
                 }
-                // nameof(Tr.X), {x:Static local:Tr.X}, Strings.X, the settings sections, the ConvertWindow and guide keys.
-                keys.AddRange(Regex.Matches(code, @"nameof\(Tr\.(\w+)\)|:Tr\.(\w+)\}|\bStrings\.(\w+)|(?:Title|Desc)Key = ""(\w+)""|new NavItem\(""\w+"", ""(\w+)""|Tag=""(\w+)"" Click=""ResetSection_Click""")
+                // nameof(Tr.X), {x:Static local:Tr.X}, {local:Tr X}, Strings.X, the settings sections, the ConvertWindow and guide keys.
+                keys.AddRange(Regex.Matches(code, @"nameof\(Tr\.(\w+)\)|:Tr\.(\w+)\}|\{local:Tr (\w+)|\bStrings\.(\w+)|(?:Title|Desc)Key = ""(\w+)""|new NavItem\(""\w+"", ""(\w+)""|Tag=""(\w+)"" Click=""ResetSection_Click""")
                     .Select(K => K.Groups.Cast<Group>().Skip(1).First(G => G.Success).Value));
             }
 

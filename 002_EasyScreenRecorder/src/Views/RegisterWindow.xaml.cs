@@ -155,7 +155,8 @@ namespace EasyScreenRecorder.Views
     {
       try
       {
-        System.Diagnostics.Process.Start(LicenseService.BuyUrl);
+        // Shell execute: a plain Process.Start(url) fails on .NET.
+        ServiceProvider.LaunchFile(new System.Diagnostics.ProcessStartInfo(LicenseService.BuyUrl));
       }
       catch
       {

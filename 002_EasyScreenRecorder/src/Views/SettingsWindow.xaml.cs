@@ -80,6 +80,8 @@ namespace EasyScreenRecorder.Views
         {
             InitializeComponent();
             _settings = ServiceProvider.Get<Settings>();
+            // The pages bind to the settings.
+            DataContext = _settings;
             NavList.ItemsSource = NavItems;
             LanguageManager.Instance.LanguageChanged += OnLanguageChanged;
             SelectWebcamCorner();
