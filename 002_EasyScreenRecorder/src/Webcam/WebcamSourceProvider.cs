@@ -1,0 +1,25 @@
+using EasyScreenRecorder.Video;
+
+namespace EasyScreenRecorder.Webcam
+{
+    /// <summary>Records the selected camera as the video.</summary>
+    public class WebcamSourceProvider : VideoSourceProvider
+    {
+        private readonly WebcamModel _webcam;
+
+        public WebcamSourceProvider(WebcamModel Webcam) : base("SourceWebcam")
+        {
+            _webcam = Webcam;
+            _webcam.PropertyChanged += (S, E) =>
+            {
+                if (E.PropertyName == nameof(WebcamModel.SelectedCam))
+                    RaisePropertyChanged(nameof(Source));
+            };
+        }
+
+        public override IVideoItem Source => _webcam.SelectedCam;
+
+        /// <summary>Looks for cameras again, so one plugged in since is found.</summary>
+        public override void OnSelect() => _webcam.Refresh();
+    }
+}
