@@ -17,7 +17,7 @@ namespace EasyScreenRecorder.Video
 
         public string Name => Tr.Get(_key);
 
-        public string Description => Tr.Get(_key + "Hint");
+        public string Description => Tr.Get($"{_key}Hint");
 
         public abstract IVideoItem Source { get; }
 

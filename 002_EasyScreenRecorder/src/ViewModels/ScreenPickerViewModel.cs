@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
+using EasyScreenRecorder.Models;
 using EasyScreenRecorder.Video;
 
 namespace EasyScreenRecorder.ViewModels
