@@ -85,6 +85,13 @@ namespace EasyScreenRecorder
         private bool _recordSpeaker = true;
         public bool RecordSpeaker { get => _recordSpeaker; set => Set(ref _recordSpeaker, value); }
 
+        private string _microphone = "";
+        /// <summary>The name of the chosen microphone; blank for the system's default. Speaker likewise.</summary>
+        public string Microphone { get => _microphone; set => Set(ref _microphone, value); }
+
+        private string _speaker = "";
+        public string Speaker { get => _speaker; set => Set(ref _speaker, value); }
+
         private int _quality = 128;
         /// <summary>The audio bitrate in kbit/s.</summary>
         public int Quality { get => _quality; set => Set(ref _quality, value); }

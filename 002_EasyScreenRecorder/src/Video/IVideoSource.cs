@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using NAudio.Wave;
 
 namespace EasyScreenRecorder.Video
 {
@@ -55,5 +57,20 @@ namespace EasyScreenRecorder.Video
     public interface IVideoWriterProvider
     {
         string Name { get; }
+
+        /// <summary>
+        /// Opens a writer of FileName for frames of Width x Height (0 x 0: sound only) at FrameRate,
+        /// Quality 1..100, with one sound track of each of AudioFormats.
+        /// </summary>
+        IVideoFileWriter GetVideoFileWriter(string FileName, int Width, int Height, int FrameRate, int Quality, IReadOnlyList<WaveFormat> AudioFormats);
+    }
+
+    /// <summary>Writes one recording; Dispose finishes the file.</summary>
+    public interface IVideoFileWriter : IDisposable
+    {
+        /// <summary>One frame of BGRA pixels, as IImageProvider delivers them.</summary>
+        void WriteFrame(byte[] Buffer);
+
+        void WriteAudio(int Track, byte[] Buffer, int Count);
     }
 }
