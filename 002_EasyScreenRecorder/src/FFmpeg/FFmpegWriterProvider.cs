@@ -102,6 +102,8 @@ namespace EasyScreenRecorder.FFmpeg
             foreach (var file in _audioFiles)
                 args.AddRange(new[] { "-i", file });
             var first = _videoFile != null ? 1 : 0;
+            if (_videoFile != null)
+                args.AddRange(new[] { "-map", "0:v", "-c:v", "copy", "-c:a", "aac" });
             if (_audioFiles.Length > 1)
             {
                 var inputs = string.Concat(_audioFiles.Select((F, I) => "[" + (first + I) + ":a]"));
@@ -109,8 +111,6 @@ namespace EasyScreenRecorder.FFmpeg
             }
             else
                 args.AddRange(new[] { "-map", first + ":a" });
-            if (_videoFile != null)
-                args.AddRange(new[] { "-map", "0:v", "-c:v", "copy", "-c:a", "aac" });
             args.Add(_fileName);
 
             var lines = new List<string>();
