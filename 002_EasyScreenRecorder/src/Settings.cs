@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using EasyScreenRecorder.Data;
+using EasyScreenRecorder.Hotkeys;
 using EasyScreenRecorder.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -51,6 +53,9 @@ namespace EasyScreenRecorder
         public WebcamOverlaySettings WebcamOverlay { get; } = new WebcamOverlaySettings();
         public WindowsSettings WindowsSettings { get; } = new WindowsSettings();
         public ScheduleSettings Schedule { get; } = new ScheduleSettings();
+
+        /// <summary>The hotkeys as the user set them (HotKeyManager); empty until one is edited, so the defaults apply.</summary>
+        public List<HotkeySetting> Hotkeys { get; } = new List<HotkeySetting>();
 
         private bool _includeCursor = true;
         public bool IncludeCursor { get => _includeCursor; set => Set(ref _includeCursor, value); }

@@ -53,7 +53,9 @@ static class PrintScreenHook
     /// <summary>
     /// Lets the hotkey code know plain Print Screen is already taken while the hook is live.
     /// </summary>
-    public static bool Covers(Keys Key, Modifiers Modifiers) => IsActive && Key == Keys.Snapshot && Modifiers == Modifiers.None;
+    public static bool Covers(Keys Key, Modifiers Modifiers) => Covers((int)Key, Modifiers);
+    /// <summary>The same for a virtual-key code, for callers that must not load System.Windows.Forms.</summary>
+    public static bool Covers(int Key, Modifiers Modifiers) => IsActive && Key == VkSnapshot && Modifiers == Modifiers.None;
     public static void Init(Settings Settings, Action Pressed)
     {
         _settings = Settings;

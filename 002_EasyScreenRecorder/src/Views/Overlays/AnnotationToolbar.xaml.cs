@@ -73,7 +73,7 @@ public partial class AnnotationToolbar : Window
             _overlay.Color = ((SolidColorBrush) First.Background).Color;
         }
 
-        // Tags are "1" to "3"; any other level leaves no size checked.
+        // Tags are "0" to "2", the overlay's levels.
         var Size = _overlay.SizeLevel.ToString();
         foreach (var Button in SizesPanel.Children.OfType<RadioButton>())
             Button.IsChecked = Equals(Button.Tag, Size);
