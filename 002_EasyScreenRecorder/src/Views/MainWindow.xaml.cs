@@ -196,7 +196,7 @@ public partial class MainWindow : AppWindow
     private void OnRecorderStateChanged(RecorderState State)
     {
         UpdatePeakListening();
-        if (State == RecorderState.Rec)
+        if (State == RecorderState.Idle)
         {
             // Restores only when this class minimized the window itself, so a minimize done by the
             // user is left alone.
@@ -207,7 +207,7 @@ public partial class MainWindow : AppWindow
                     WindowState = WindowState.Normal;
             }
         }
-        else if (State == RecorderState.Idle && _settings.UI.MinimizeOnRecord
+        else if (State == RecorderState.Rec && _settings.UI.MinimizeOnRecord
                  && IsVisible && WindowState != WindowState.Minimized)
         {
             _minimizedForRecording = true;
