@@ -103,7 +103,7 @@ namespace EasyScreenRecorder.Models
             }
 
             _recentList.Add(new FileRecentItem(fileName, RecentFileType.Image));
-            _systemTray.ShowNotification(new FileSaveNotification(fileName, RecentFileType.Image));
+            _systemTray.ShowNotification(new FileSaveNotification(fileName, RecentFileType.Image) { Finished = true });
         }
 
         /// <summary>
