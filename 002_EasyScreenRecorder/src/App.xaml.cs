@@ -2,8 +2,10 @@ using System;
 using System.Windows;
 using System.Windows.Threading;
 using EasyScreenRecorder.Data;
+using EasyScreenRecorder.Hotkeys;
 using EasyScreenRecorder.Models;
 using EasyScreenRecorder.ViewModels;
+using EasyScreenRecorder.Views;
 
 namespace EasyScreenRecorder
 {
@@ -40,6 +42,7 @@ namespace EasyScreenRecorder
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += (S, Args) => ReportCrash(Args.ExceptionObject as Exception);
 
+            ServiceProvider.LoadModule(new MainModule());
             ServiceProvider.LoadModule(new AppModule());
 
             // The settings are read here, before the theme they name is applied.
@@ -47,6 +50,12 @@ namespace EasyScreenRecorder
             ServiceProvider.Get<MainViewModel>().Init(persist: !CmdOptions.NoPersist, restoreLast: !CmdOptions.Reset);
             // The language follows the system's UI language (LanguageManager picks it when first used).
             ThemeManager.Apply(CmdOptions.Theme ?? settings.UI.Theme);
+
+            AppShell.Init();
+            if (CmdOptions.Tray || settings.Tray.MinToTrayOnStartup)
+                AppShell.StartInTray();
+            else
+                AppShell.ShowMainWindow();
         }
 
         protected override void OnExit(ExitEventArgs E)
@@ -55,6 +64,9 @@ namespace EasyScreenRecorder
             if (_started)
             {
                 AppStartup.SaveSettings(ServiceProvider.Get<Settings>(), CmdOptions);
+                AppShell.TrayIcon?.Dispose();
+                PrintScreenHook.Uninstall();
+                ServiceProvider.Get<HotKeyManager>().UnregisterAll();
                 LocalDatabase.DisposeDefault();
                 // Released before a restart, so the new instance can start at once.
                 SingleInstanceManager.Current.Dispose();

@@ -1,7 +1,10 @@
 using EasyScreenRecorder.FFmpeg;
+using EasyScreenRecorder.Hotkeys;
 using EasyScreenRecorder.Loc;
 using EasyScreenRecorder.Models;
+using EasyScreenRecorder.Video;
 using EasyScreenRecorder.ViewModels;
+using EasyScreenRecorder.Webcam;
 
 namespace EasyScreenRecorder
 {
@@ -18,6 +21,33 @@ namespace EasyScreenRecorder
             Binder.Bind<IRecentList>(() => ServiceProvider.Get<RecentViewModel>());
             Binder.Bind<IFFmpegLogRepository, FFmpegLogRepository>();
             Binder.BindSingleton<MainViewModel>();
+
+            Binder.Bind<IPlatformServices, PlatformServices>();
+            Binder.Bind<IClipboardService, ClipboardService>();
+            Binder.Bind<IImagingSystem, ImagingSystem>();
+
+            // The source kinds are compared by reference (VideoSourcesViewModel lists them; CaptureActions asks for them).
+            Binder.BindSingleton<FullScreenSourceProvider>();
+            Binder.BindSingleton<ScreenSourceProvider>();
+            Binder.BindSingleton<RegionSourceProvider>();
+            Binder.BindSingleton<WindowSourceProvider>();
+            Binder.BindSingleton<NoVideoSourceProvider>();
+            Binder.BindSingleton<WebcamSourceProvider>();
+            Binder.BindSingleton<AroundMouseSourceProvider>();
+            Binder.BindSingleton<PointerSourceProvider>();
+            Binder.BindSingleton<VideoSourcesViewModel>();
+            Binder.BindSingleton<WebcamModel>();
+
+            Binder.BindSingleton<AudioSourceViewModel>();
+            Binder.BindSingleton<VideoWritersViewModel>();
+            Binder.BindSingleton<TimerModel>();
+            // The recording engine is one object seen through both types.
+            Binder.BindSingleton<RecordingViewModel>();
+            Binder.Bind<RecordingModel>(() => ServiceProvider.Get<RecordingViewModel>());
+            Binder.BindSingleton<ScreenShotModel>();
+
+            Binder.BindSingleton<HotKeyManager>();
+            Binder.BindSingleton<HotkeySetup>();
         }
     }
 }

@@ -1,3 +1,4 @@
+using EasyScreenRecorder.Models;
 using EasyScreenRecorder.ViewModels;
 
 namespace EasyScreenRecorder
@@ -11,6 +12,18 @@ namespace EasyScreenRecorder
         public Settings Settings => ServiceProvider.Get<Settings>();
 
         public MainViewModel MainViewModel => ServiceProvider.Get<MainViewModel>();
+
+        public ShellViewModel ShellViewModel => ServiceProvider.Get<ShellViewModel>();
+
+        public RecordOptionsViewModel RecordOptionsViewModel => ServiceProvider.Get<RecordOptionsViewModel>();
+
+        public MainStatusViewModel MainStatusViewModel => ServiceProvider.Get<MainStatusViewModel>();
+
+        public RecordingViewModel RecordingViewModel => ServiceProvider.Get<RecordingViewModel>();
+
+        public AudioSourceViewModel AudioSourceViewModel => ServiceProvider.Get<AudioSourceViewModel>();
+
+        public VideoWritersViewModel VideoWritersViewModel => ServiceProvider.Get<VideoWritersViewModel>();
 
         public RecentViewModel RecentViewModel => ServiceProvider.Get<RecentViewModel>();
 

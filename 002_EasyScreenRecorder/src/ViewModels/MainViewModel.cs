@@ -1,3 +1,5 @@
+using System.Windows.Input;
+
 namespace EasyScreenRecorder.ViewModels
 {
     /// <summary>The program-wide state the shell starts from: the settings' start-up and the tray icon's click.</summary>
@@ -9,7 +11,12 @@ namespace EasyScreenRecorder.ViewModels
         public MainViewModel(Settings Settings)
         {
             _settings = Settings;
+            // A lambda, so that making this view model loads no window type (tests build it without WPF).
+            TrayLeftClickCommand = new DelegateCommand(() => Views.AppShell.ShowMainWindow());
         }
+
+        /// <summary>A left click on the tray icon shows the main window.</summary>
+        public ICommand TrayLeftClickCommand { get; }
 
         /// <summary>
         /// Keeps the settings in the store unless persist is false (--no-persist) and reads the

@@ -31,11 +31,9 @@ namespace EasyScreenRecorder.Views
             });
         }
 
-        // TODO(lead): open the media helper's player window (branch `media`) once it lands.
-        public void PlayMedia(string FileName) => OnUi(() => false);
+        public void PlayMedia(string FileName) => OnUi(() => { PlayerWindow.Open(FileName); return true; });
 
-        // TODO(lead): open the media helper's image viewer (branch `media`) once it lands.
-        public void ViewImage(string FileName) => OnUi(() => false);
+        public void ViewImage(string FileName) => OnUi(() => { ImageViewerWindow.Open(FileName); return true; });
 
         public void EditImage(string FileName) => OnUi(() => { ImageEditorWindow.Open(FileName); return true; });
 
