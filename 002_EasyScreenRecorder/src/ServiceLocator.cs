@@ -1,5 +1,6 @@
 using EasyScreenRecorder.Models;
 using EasyScreenRecorder.ViewModels;
+using Reactive.Bindings;
 
 namespace EasyScreenRecorder
 {
@@ -20,6 +21,9 @@ namespace EasyScreenRecorder
         public MainStatusViewModel MainStatusViewModel => ServiceProvider.Get<MainStatusViewModel>();
 
         public RecordingViewModel RecordingViewModel => ServiceProvider.Get<RecordingViewModel>();
+
+        /// <summary>The recorder's state; RecordingViewModel hides its base's plain RecorderState, which a binding path can't tell apart.</summary>
+        public IReadOnlyReactiveProperty<RecorderState> RecorderState => RecordingViewModel.RecorderState;
 
         public AudioSourceViewModel AudioSourceViewModel => ServiceProvider.Get<AudioSourceViewModel>();
 
