@@ -66,7 +66,8 @@ namespace EasyScreenRecorder
                 AppStartup.SaveSettings(ServiceProvider.Get<Settings>(), CmdOptions);
                 AppShell.TrayIcon?.Dispose();
                 PrintScreenHook.Uninstall();
-                ServiceProvider.Get<HotKeyManager>().UnregisterAll();
+                if (!CmdOptions.NoHotkeys)
+                    ServiceProvider.Get<HotKeyManager>().UnregisterAll();
                 LocalDatabase.DisposeDefault();
                 // Released before a restart, so the new instance can start at once.
                 SingleInstanceManager.Current.Dispose();
