@@ -54,7 +54,8 @@ namespace EasyScreenRecorder.Hotkeys
                     break;
 
                 case ServiceName.ScreenShotService:
-                    RunTask(() => RegionPickerWindow.PickRegion() is { } region ? CaptureActions.ScreenShotRegion(region) : Task.CompletedTask);
+                    // As in the capture toolbar, the closed picker gets 120 ms to leave the screen before the shot.
+                    RunTask(async () => { if (RegionPickerWindow.PickRegion() is { } region) { await Task.Delay(120); await CaptureActions.ScreenShotRegion(region); } });
                     break;
 
                 case ServiceName.DesktopScreenShotService:
