@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -71,8 +72,10 @@ namespace EasyScreenRecorder.Views
             ServiceProvider.Get<RecordingScheduler>().Start();
 
             // Recorder state can change off the UI thread, and the handler opens and closes
-            // windows.
+            // windows. The value replayed on subscribing is the start's Idle: handled later, it
+            // would put StartInTray's early trim back to ReleaseDelay.
             ServiceProvider.Get<RecordingViewModel>().RecorderState
+                .Skip(1)
                 .ObserveOnUIDispatcher()
                 .Subscribe(OnRecorderStateChanged);
 
