@@ -658,7 +658,7 @@ namespace EasyScreenRecorder.ViewModels
         {
             // When the Print Screen hook is active, its key is listed first, then the bound hotkey
             // if there is one.
-            get { var key = Hotkey(ServiceName.CaptureAreaWindow); return PrintScreenHook.IsActive ? (string.IsNullOrEmpty(key) ? "hkPrtScCapture" : "hkPrtScCapture / " + key) : key; }
+            get { var key = Hotkey(ServiceName.CaptureAreaWindow); return PrintScreenHook.IsActive ? (string.IsNullOrEmpty(key) ? Tr.Get("hkPrtScCapture") : Tr.Get("hkPrtScCapture") + " / " + key) : key; }
         }
         public string CaptureToolbarToolTip => string.IsNullOrEmpty(CaptureToolbarHotkey)
             ? Tr.Get("btnNewScreenshot")
