@@ -66,6 +66,7 @@ namespace EasyScreenRecorder.ViewModels
             {
                 if (e.PropertyName == nameof(VideoSourcesViewModel.SelectedVideoSourceKind))
                 {
+                    RaisePropertyChanged(nameof(SelectedSource));
                     RaisePropertyChanged(nameof(CanReselect));
                     RaiseTargetState();
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -124,7 +125,8 @@ public partial class MainWindow : AppWindow
                 ExpandRecentSearch(Focus: false);
         };
 
-        _subscriptions.Add(_recordingViewModel.RecorderState.ObserveOnUIDispatcher().Subscribe(OnRecorderStateChanged));
+        // Changes only: a window opened during a recording (from the tray or the recording bar) isn't minimized at once.
+        _subscriptions.Add(_recordingViewModel.RecorderState.Skip(1).ObserveOnUIDispatcher().Subscribe(OnRecorderStateChanged));
         Closing += OnClosing;
         Closed += OnClosed;
 
