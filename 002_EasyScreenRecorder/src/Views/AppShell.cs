@@ -142,6 +142,9 @@ namespace EasyScreenRecorder.Views
             // Any state other than Stopped counts as active and stops the idle release.
             CancelIdle();
 
+            if (ServiceProvider.Get<Settings>().Tray.MinToTrayOnCaptureStart)
+                MainWindow.Instance?.Hide();
+
             // The setting is read on each state change. Turning it off mid-recording does not
             // close a bar that is already shown.
             if (ServiceProvider.Get<Settings>().UI.ShowRecordingBar && _recordingBar is null)
