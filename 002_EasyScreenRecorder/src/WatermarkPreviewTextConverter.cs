@@ -11,14 +11,10 @@ namespace EasyScreenRecorder
     {
         public override object Convert(object Value, Type TargetType, object Parameter, CultureInfo Culture)
         {
-            // One timestamp feeds all three tokens so they agree. Replacing "{date}" does not
-            // touch "{datetime}", which has no brace after "date".
+            // The recording draws the same text (OverlayRules.ExpandWatermark).
             DateTime Now = DateTime.Now;
             string S = Value as string ?? "";
-            return S
-                .Replace("{date}", Now.ToString("yyyy-MM-dd"))
-                .Replace("{time}", Now.ToString("HH:mm:ss"))
-                .Replace("{datetime}", Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            return Video.OverlayRules.ExpandWatermark(S, Now);
         }
     }
 }

@@ -59,13 +59,19 @@ namespace EasyScreenRecorder.Video
 
         public int Height { get; }
 
+        public Point? ScreenOrigin { get; private set; }
+
+        /// <summary>Another way to take the screen's pixels at Origin into Bits (Width x Height, BGRA); false leaves it to BitBlt.</summary>
+        protected virtual bool CopyScreen(Point Origin, IntPtr Bits) => false;
+
         public void Capture(byte[] Buffer)
         {
             var area = _area();
             if (_pointerOnly)
                 Native.BitBlt(_memoryDc, 0, 0, Width, Height, IntPtr.Zero, 0, 0, Blackness);
-            else
+            else if (!CopyScreen(area.Location, _bits))
                 Native.BitBlt(_memoryDc, 0, 0, Width, Height, _screenDc, area.X, area.Y, Native.SrcCopy | Native.CaptureBlt);
+            ScreenOrigin = area.Location;
             if (_includeCursor)
                 DrawCursor(_memoryDc, area.Location);
             Native.GdiFlush();
@@ -91,7 +97,7 @@ namespace EasyScreenRecorder.Video
                 info.Cursor, 0, 0, 0, IntPtr.Zero, Native.DiNormal);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (_disposed)
                 return;

@@ -41,6 +41,9 @@ namespace EasyScreenRecorder.Video
 
         /// <summary>Fills Buffer (Width * Height * 4 bytes) with the current frame.</summary>
         void Capture(byte[] Buffer);
+
+        /// <summary>The screen point of the last frame's top-left pixel; null when the frames aren't of the screen.</summary>
+        Point? ScreenOrigin => null;
     }
 
     public interface IVideoSourceProvider

@@ -3,7 +3,7 @@ using System.Drawing;
 
 namespace EasyScreenRecorder.Video
 {
-    /// <summary>An area of the screen, recorded through GDI; the area is read again at every frame.</summary>
+    /// <summary>An area of the screen (ScreenCapture); the area is read again at every frame.</summary>
     public class ScreenAreaItem : IVideoItem
     {
         private readonly Func<string> _name;
@@ -20,7 +20,7 @@ namespace EasyScreenRecorder.Video
         /// <summary>The area now, in device pixels.</summary>
         public Rectangle Rectangle => _area();
 
-        public virtual IImageProvider GetImageProvider(bool IncludeCursor) => new GdiImageProvider(_area, IncludeCursor);
+        public virtual IImageProvider GetImageProvider(bool IncludeCursor) => ScreenCapture.Create(_area, IncludeCursor);
     }
 
     public class ScreenItem : IVideoItem
@@ -35,7 +35,7 @@ namespace EasyScreenRecorder.Video
         /// <summary>For example "DISPLAY1 (1920 × 1080)".</summary>
         public string Name => $"{Screen.DeviceName.TrimStart('\\', '.')} ({Screen.Rectangle.Width} × {Screen.Rectangle.Height})";
 
-        public IImageProvider GetImageProvider(bool IncludeCursor) => new GdiImageProvider(() => Screen.Rectangle, IncludeCursor);
+        public IImageProvider GetImageProvider(bool IncludeCursor) => ScreenCapture.Create(() => Screen.Rectangle, IncludeCursor);
     }
 
     public class WindowItem : IVideoItem
@@ -53,7 +53,7 @@ namespace EasyScreenRecorder.Video
         public IImageProvider GetImageProvider(bool IncludeCursor)
         {
             var last = Window.Rectangle;
-            return new GdiImageProvider(() => Window.IsAlive ? last = Window.Rectangle : last, IncludeCursor);
+            return ScreenCapture.Create(() => Window.IsAlive ? last = Window.Rectangle : last, IncludeCursor);
         }
     }
 
