@@ -60,6 +60,7 @@ namespace EasyScreenRecorder
         public int Quality { get => _quality; set => Set(ref _quality, value); }
 
         private bool _fpsLimit = true;
+        /// <summary>Frames are taken at the frame rate only; else without pause, the newest written at each frame time.</summary>
         public bool FpsLimit { get => _fpsLimit; set => Set(ref _fpsLimit, value); }
 
         private bool _segmentEnabled;
@@ -68,6 +69,10 @@ namespace EasyScreenRecorder
 
         private int _segmentMinutes = 30;
         public int SegmentMinutes { get => _segmentMinutes; set => Set(ref _segmentMinutes, value); }
+
+        private TimeSpan? _segmentLength;
+        /// <summary>SegmentMinutes as a time; tests set a shorter one (not stored).</summary>
+        internal TimeSpan SegmentLength { get => _segmentLength ?? TimeSpan.FromMinutes(SegmentMinutes); set => _segmentLength = value; }
 
         private bool _segmentMerge;
         /// <summary>Joins the segments into one file at the end.</summary>

@@ -9,15 +9,42 @@ using NAudio.Wave;
 
 namespace EasyScreenRecorder.FFmpeg
 {
+    /// <summary>
+    /// Writes with ffmpeg as Settings say when a writer is opened: the AAC bitrate (Audio.Quality), a standard MP4 with its
+    /// index first or else a fragmented one (Video.RemuxToStandardMp4), and a new file every Video.SegmentLength, joined at
+    /// the end with Video.SegmentMerge.
+    /// </summary>
     public class FFmpegWriterProvider : IVideoWriterProvider
     {
+        private readonly Settings _settings;
+
+        public FFmpegWriterProvider(Settings Settings)
+        {
+            _settings = Settings;
+        }
+
+        /// <summary>With the default settings.</summary>
+        public FFmpegWriterProvider() : this(new Settings())
+        {
+        }
+
         public string Name => "FFmpeg";
 
         /// <summary>What it writes; shown as the selected writer.</summary>
         public string Codec => "H.264 (x264) + AAC";
 
         public IVideoFileWriter GetVideoFileWriter(string FileName, int Width, int Height, int FrameRate, int Quality, IReadOnlyList<WaveFormat> AudioFormats)
-            => new FFmpegWriter(FileName, Width, Height, FrameRate, Quality, AudioFormats);
+        {
+            var video = _settings.Video;
+            var bitrate = _settings.Audio.Quality;
+            var movFlags = video.RemuxToStandardMp4 ? "+faststart" : "+frag_keyframe+empty_moov+default_base_moof";
+            if (!video.SegmentEnabled || Width <= 0 || Height <= 0)
+                return new FFmpegWriter(FileName, Width, Height, FrameRate, Quality, AudioFormats, bitrate, movFlags);
+            // Parts that are joined get the MP4 flags only once joined.
+            var merge = video.SegmentMerge;
+            return new SegmentedWriter(FileName, Math.Max(1, (long)Math.Round(video.SegmentLength.TotalSeconds * FrameRate)), merge ? movFlags : null,
+                Part => new FFmpegWriter(Part, Width, Height, FrameRate, Quality, AudioFormats, bitrate, merge ? null : movFlags));
+        }
 
         public override string ToString() => Name;
     }
@@ -34,15 +61,21 @@ namespace EasyScreenRecorder.FFmpeg
         private readonly string[] _audioFiles;
         private readonly WaveFileWriter[] _audio;
         private readonly Process _video;
+        private readonly int _audioBitrate;
+        private readonly string[] _movFlags;
         private readonly List<string> _videoLines = new List<string>();
         private bool _disposed;
 
-        public FFmpegWriter(string FileName, int Width, int Height, int FrameRate, int Quality, IReadOnlyList<WaveFormat> AudioFormats)
+        /// <param name="AudioBitrate">kbit/s of AAC sound.</param>
+        /// <param name="MovFlags">ffmpeg's -movflags for an MP4 output, or null.</param>
+        public FFmpegWriter(string FileName, int Width, int Height, int FrameRate, int Quality, IReadOnlyList<WaveFormat> AudioFormats, int AudioBitrate, string MovFlags)
         {
             if (!FFmpegService.FFmpegExists)
                 throw new FFmpegNotFoundException();
 
             _fileName = FileName;
+            _audioBitrate = AudioBitrate;
+            _movFlags = MovFlags != null && FileName.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase) ? new[] { "-movflags", MovFlags } : new string[0];
             _audioFiles = AudioFormats.Select((F, I) => FileName + ".audio" + I + ".wav").ToArray();
             if (Width > 0 && Height > 0)
             {
@@ -50,11 +83,13 @@ namespace EasyScreenRecorder.FFmpeg
                 _videoFile = _audioFiles.Length == 0 ? FileName : FileName + ".video.mp4";
                 // Quality 100 gives CRF 18, 70 gives 28, 1 gives 51.
                 var crf = (int)Math.Round(51 - Quality * 0.33);
-                _video = Start(_videoLines, _videoFile,
+                _video = Start(_videoLines, _videoFile, new[]
+                {
                     "-f", "rawvideo", "-pix_fmt", "bgra", "-s", Width + "x" + Height, "-framerate", FrameRate.ToString(CultureInfo.InvariantCulture), "-i", "-",
                     // x264's yuv420p needs even sizes.
                     "-vf", "pad=ceil(iw/2)*2:ceil(ih/2)*2", "-c:v", "libx264", "-preset", "veryfast", "-crf", crf.ToString(CultureInfo.InvariantCulture),
-                    "-pix_fmt", "yuv420p", _videoFile);
+                    "-pix_fmt", "yuv420p"
+                }.Concat(_videoFile == FileName ? _movFlags : new string[0]).Append(_videoFile).ToArray());
             }
             _audio = AudioFormats.Select((F, I) => new WaveFileWriter(_audioFiles[I], F)).ToArray();
         }
@@ -111,6 +146,9 @@ namespace EasyScreenRecorder.FFmpeg
             }
             else
                 args.AddRange(new[] { "-map", first + ":a" });
+            if (!_fileName.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
+                args.AddRange(new[] { "-b:a", _audioBitrate + "k" });
+            args.AddRange(_movFlags);
             args.Add(_fileName);
 
             var lines = new List<string>();
@@ -120,7 +158,7 @@ namespace EasyScreenRecorder.FFmpeg
                 File.Delete(file);
         }
 
-        private static Process Start(List<string> Lines, string Output, params string[] Args)
+        internal static Process Start(List<string> Lines, string Output, params string[] Args)
         {
             var process = new Process
             {
@@ -158,7 +196,7 @@ namespace EasyScreenRecorder.FFmpeg
             return process;
         }
 
-        private static void Finish(Process Process, List<string> Lines)
+        internal static void Finish(Process Process, List<string> Lines)
         {
             using (Process)
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using EasyScreenRecorder.Audio;
@@ -10,7 +12,8 @@ namespace EasyScreenRecorder.Video
 {
     /// <summary>
     /// One recording: a thread takes a frame at each frame time and the audio captures deliver
-    /// their sound, both into the writer; paused time is left out of both.
+    /// their sound, both into the writer; paused time is left out of both. As Settings say, the webcam picture and the
+    /// overlays are drawn into the frames, the webcam also goes to its own file, and each sound source to its own file.
     /// </summary>
     internal class Recorder
     {
@@ -21,15 +24,26 @@ namespace EasyScreenRecorder.Video
         private readonly IWaveIn[] _captures;
         private readonly long[] _audioBytes;
         private readonly IVideoFileWriter _writer;
+        private readonly IVideoFileWriter[] _separateAudio;
+        private readonly Settings _settings;
+        private readonly IImageProvider _webcam;
+        private readonly IVideoFileWriter _webcamWriter;
+        private readonly FrameOverlay _overlay;
         private readonly Stopwatch _clock = new Stopwatch();
         private readonly ManualResetEventSlim _stopping = new ManualResetEventSlim();
         private Thread _thread;
         private bool _closed;
 
-        /// <summary>Opens the captures and the writer; ImageProvider null records sound only. Takes over ImageProvider.</summary>
-        public Recorder(IVideoWriterProvider Writer, string FileName, IImageProvider ImageProvider, int FrameRate, int Quality, IReadOnlyList<AudioDeviceItem> Audio)
+        /// <summary>
+        /// Opens the captures and the writers; ImageProvider null records sound only, Webcam null draws no camera.
+        /// Takes over ImageProvider and Webcam.
+        /// </summary>
+        public Recorder(IVideoWriterProvider Writer, string FileName, IImageProvider ImageProvider, int FrameRate, int Quality, IReadOnlyList<AudioDeviceItem> Audio,
+            Settings Settings, IImageProvider Webcam = null)
         {
             _imageProvider = ImageProvider;
+            _settings = Settings;
+            _webcam = ImageProvider == null ? null : Webcam;
             _frameRate = FrameRate;
             _audioItems = Audio.ToArray();
             _audioBytes = new long[_audioItems.Length];
@@ -40,6 +54,17 @@ namespace EasyScreenRecorder.Video
                     _captures[i] = _audioItems[i].Open();
                 _writer = Writer.GetVideoFileWriter(FileName, ImageProvider?.Width ?? 0, ImageProvider?.Height ?? 0, FrameRate, Quality,
                     _captures.Select(M => M.WaveFormat).ToList());
+                // Beside the file: "name - Microphone (USB).m4a" and so on, "name - webcam.mp4", "name.keys.txt".
+                var name = Path.Combine(Path.GetDirectoryName(FileName), Path.GetFileNameWithoutExtension(FileName));
+                var extension = Path.GetExtension(FileName);
+                if (Settings.Audio.SeparateFilePerSource)
+                    _separateAudio = _captures.Select((M, I) => Writer.GetVideoFileWriter(
+                        name + " - " + string.Concat(_audioItems[I].Name.Select(C => Path.GetInvalidFileNameChars().Contains(C) ? '_' : C)) + (extension == ".mp4" ? ".m4a" : extension),
+                        0, 0, FrameRate, Quality, new[] { M.WaveFormat })).ToArray();
+                if (_webcam != null && Settings.WebcamOverlay.SeparateFile)
+                    _webcamWriter = Writer.GetVideoFileWriter(name + " - webcam.mp4", _webcam.Width, _webcam.Height, FrameRate, Quality, new WaveFormat[0]);
+                if (ImageProvider != null && FrameOverlay.IsWanted(Settings))
+                    _overlay = new FrameOverlay(Settings, () => _clock.Elapsed, Settings.Keystrokes.SeparateTextFile ? name + ".keys.txt" : null);
             }
             catch
             {
@@ -87,6 +112,8 @@ namespace EasyScreenRecorder.Video
             foreach (var capture in _captures)
                 capture.StopRecording();
             Close();
+            foreach (var writer in (_separateAudio ?? new IVideoFileWriter[0]).Append(_webcamWriter).Where(M => M != null))
+                writer.Dispose();
             _writer.Dispose();
         }
 
@@ -99,29 +126,46 @@ namespace EasyScreenRecorder.Video
             foreach (var item in _audioItems)
                 item.PeakLevel = 0;
             _imageProvider?.Dispose();
+            _webcam?.Dispose();
+            _overlay?.Dispose();
         }
 
         private TimeSpan FrameTime(long Frame) => TimeSpan.FromTicks(Frame * TimeSpan.TicksPerSecond / _frameRate);
 
         private void WriteFrames()
         {
-            var buffer = new byte[_imageProvider.Width * _imageProvider.Height * 4];
+            var size = new Size(_imageProvider.Width, _imageProvider.Height);
+            var buffer = new byte[size.Width * size.Height * 4];
+            var webcam = _webcam == null ? null : new byte[_webcam.Width * _webcam.Height * 4];
             long frames = 0;
             try
             {
                 while (!_stopping.IsSet)
                 {
                     var wait = FrameTime(frames) - _clock.Elapsed;
-                    if (wait > TimeSpan.Zero)
+                    if (wait > TimeSpan.Zero && (_settings.Video.FpsLimit || !_clock.IsRunning))
                     {
                         _stopping.Wait(wait);
                         continue;
                     }
                     _imageProvider.Capture(buffer);
+                    // Not limited to the frame rate, frames are taken without pause and the newest is written at each frame time.
+                    if (FrameTime(frames) > _clock.Elapsed)
+                        continue;
+                    if (webcam != null)
+                    {
+                        _webcam.Capture(webcam);
+                        var overlay = _settings.WebcamOverlay;
+                        var camera = new Size(_webcam.Width, _webcam.Height);
+                        OverlayRules.Blend(buffer, size.Width, webcam, camera,
+                            OverlayRules.PlaceWebcam(size, camera, overlay.XLoc, overlay.YLoc, overlay.Scale), overlay.Opacity / 100.0);
+                    }
+                    _overlay?.Draw(buffer, size, _imageProvider.ScreenOrigin);
                     // A frame that came late is repeated, so the video keeps time with the sound.
                     do
                     {
                         _writer.WriteFrame(buffer);
+                        _webcamWriter?.WriteFrame(webcam);
                         frames++;
                     }
                     while (FrameTime(frames + 1) <= _clock.Elapsed);
@@ -147,10 +191,13 @@ namespace EasyScreenRecorder.Video
                 gap -= gap % format.BlockAlign;
                 if (gap > format.AverageBytesPerSecond / 10)
                 {
-                    _writer.WriteAudio(Track, new byte[gap], (int)gap);
+                    var silence = new byte[gap];
+                    _writer.WriteAudio(Track, silence, silence.Length);
+                    _separateAudio?[Track].WriteAudio(0, silence, silence.Length);
                     _audioBytes[Track] += gap;
                 }
                 _writer.WriteAudio(Track, Buffer, Count);
+                _separateAudio?[Track].WriteAudio(0, Buffer, Count);
                 _audioBytes[Track] += Count;
             }
         }

@@ -10,6 +10,7 @@ using EasyScreenRecorder.FFmpeg;
 using EasyScreenRecorder.Licensing;
 using EasyScreenRecorder.Models;
 using EasyScreenRecorder.Video;
+using EasyScreenRecorder.Webcam;
 using Reactive.Bindings;
 
 namespace EasyScreenRecorder.ViewModels
@@ -155,8 +156,10 @@ namespace EasyScreenRecorder.ViewModels
 
             _fileType = imageProvider == null ? RecentFileType.Audio : RecentFileType.Video;
             _fileName = NewFileName(imageProvider == null ? (item as NoVideoItem)?.Extension ?? "wav" : "mp4");
+            // The selected camera is drawn into a recording of the screen.
+            var webcam = imageProvider == null || item is WebcamItem ? null : ServiceProvider.Get<WebcamModel>().SelectedCam?.GetImageProvider(false);
             return new Recorder(_videoWriters.SelectedVideoWriterKind, _fileName, imageProvider,
-                LicenseService.CapFrameRate(_settings.Video.FrameRate), LicenseService.CapQuality(_settings.Video.Quality), audio);
+                LicenseService.CapFrameRate(_settings.Video.FrameRate), LicenseService.CapQuality(_settings.Video.Quality), audio, _settings, webcam);
         }
 
         /// <summary>Named from the date and time; a name on disk or in the recent list (still saving) gets a number.</summary>
