@@ -62,10 +62,10 @@ namespace EasyScreenRecorder.Tests
         }
 
         /// <summary>Lines like "codec_type=video", "width=64", "duration=1.2".</summary>
-        private static string[] Probe(string File)
+        internal static string[] Probe(string File, string Entries = "stream=codec_type,width,height:format=duration")
         {
             var info = new ProcessStartInfo("/usr/bin/ffprobe") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { "-v", "error", "-show_entries", "stream=codec_type,width,height:format=duration", "-of", "default=nw=1", File })
+            foreach (var arg in new[] { "-v", "error", "-show_entries", Entries, "-of", "default=nw=1", File })
                 info.ArgumentList.Add(arg);
             using var process = Process.Start(info);
             var output = process.StandardOutput.ReadToEnd();
@@ -73,7 +73,7 @@ namespace EasyScreenRecorder.Tests
             return output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         }
 
-        private static double Duration(string[] Probe) =>
+        internal static double Duration(string[] Probe) =>
             double.Parse(Probe.First(M => M.StartsWith("duration=")).Substring(9), System.Globalization.CultureInfo.InvariantCulture);
 
         [Fact]
@@ -320,7 +320,7 @@ namespace EasyScreenRecorder.Tests
             }
         }
 
-        private class TestImageProvider : IImageProvider
+        internal class TestImageProvider : IImageProvider
         {
             private byte _frame;
 
@@ -339,7 +339,7 @@ namespace EasyScreenRecorder.Tests
         }
 
         /// <summary>A microphone that hears a 440 Hz tone, delivered every 50 ms.</summary>
-        private class SineWaveIn : IWaveIn
+        internal class SineWaveIn : IWaveIn
         {
             private Timer _timer;
             private int _sample;
