@@ -35,36 +35,36 @@ namespace EasyScreenRecorder.Video
         private bool _closed;
 
         /// <summary>
-        /// Opens the captures and the writers; ImageProvider null records sound only, Webcam null draws no camera.
-        /// Takes over ImageProvider and Webcam.
+        /// Opens the captures and the writers; ImageProvider null records sound only, Webcam (with ImageProvider only) null
+        /// draws no camera. Takes over ImageProvider and Webcam.
         /// </summary>
         public Recorder(IVideoWriterProvider Writer, string FileName, IImageProvider ImageProvider, int FrameRate, int Quality, IReadOnlyList<AudioDeviceItem> Audio,
             Settings Settings, IImageProvider Webcam = null)
         {
             _imageProvider = ImageProvider;
             _settings = Settings;
-            _webcam = ImageProvider == null ? null : Webcam;
+            _webcam = Webcam;
             _frameRate = FrameRate;
             _audioItems = Audio.ToArray();
             _audioBytes = new long[_audioItems.Length];
             _captures = new IWaveIn[_audioItems.Length];
             try
             {
+                // Beside the file: "name.keys.txt", "name - Microphone (USB).m4a" and so on, "name - webcam.mp4".
+                var name = Path.Combine(Path.GetDirectoryName(FileName), Path.GetFileNameWithoutExtension(FileName));
+                var extension = Path.GetExtension(FileName);
+                if (ImageProvider != null && FrameOverlay.IsWanted(Settings))
+                    _overlay = new FrameOverlay(Settings, () => _clock.Elapsed, Settings.Keystrokes.SeparateTextFile ? name + ".keys.txt" : null);
                 for (var i = 0; i < _captures.Length; i++)
                     _captures[i] = _audioItems[i].Open();
                 _writer = Writer.GetVideoFileWriter(FileName, ImageProvider?.Width ?? 0, ImageProvider?.Height ?? 0, FrameRate, Quality,
                     _captures.Select(M => M.WaveFormat).ToList());
-                // Beside the file: "name - Microphone (USB).m4a" and so on, "name - webcam.mp4", "name.keys.txt".
-                var name = Path.Combine(Path.GetDirectoryName(FileName), Path.GetFileNameWithoutExtension(FileName));
-                var extension = Path.GetExtension(FileName);
                 if (Settings.Audio.SeparateFilePerSource)
                     _separateAudio = _captures.Select((M, I) => Writer.GetVideoFileWriter(
                         name + " - " + string.Concat(_audioItems[I].Name.Select(C => Path.GetInvalidFileNameChars().Contains(C) ? '_' : C)) + (extension == ".mp4" ? ".m4a" : extension),
                         0, 0, FrameRate, Quality, new[] { M.WaveFormat })).ToArray();
                 if (_webcam != null && Settings.WebcamOverlay.SeparateFile)
                     _webcamWriter = Writer.GetVideoFileWriter(name + " - webcam.mp4", _webcam.Width, _webcam.Height, FrameRate, Quality, new WaveFormat[0]);
-                if (ImageProvider != null && FrameOverlay.IsWanted(Settings))
-                    _overlay = new FrameOverlay(Settings, () => _clock.Elapsed, Settings.Keystrokes.SeparateTextFile ? name + ".keys.txt" : null);
             }
             catch
             {
@@ -112,9 +112,15 @@ namespace EasyScreenRecorder.Video
             foreach (var capture in _captures)
                 capture.StopRecording();
             Close();
-            foreach (var writer in (_separateAudio ?? new IVideoFileWriter[0]).Append(_webcamWriter).Where(M => M != null))
-                writer.Dispose();
-            _writer.Dispose();
+            try
+            {
+                _writer.Dispose();
+            }
+            finally
+            {
+                foreach (var writer in (_separateAudio ?? new IVideoFileWriter[0]).Append(_webcamWriter).Where(M => M != null))
+                    writer.Dispose();
+            }
         }
 
         private void Close()
