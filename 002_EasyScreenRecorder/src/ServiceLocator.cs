@@ -32,5 +32,7 @@ namespace EasyScreenRecorder
         public RecentViewModel RecentViewModel => ServiceProvider.Get<RecentViewModel>();
 
         public AboutViewModel AboutViewModel => ServiceProvider.Get<AboutViewModel>();
+
+        public Webcam.WebcamModel WebcamModel => ServiceProvider.Get<Webcam.WebcamModel>();
     }
 }

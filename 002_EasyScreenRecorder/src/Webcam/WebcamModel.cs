@@ -29,13 +29,13 @@ namespace EasyScreenRecorder.Webcam
             set => Set(ref _selectedCam, value ?? NoWebcamItem.Instance);
         }
 
-        /// <summary>Lists the cameras again; the selected one stays when it is still there, else the first camera is taken.</summary>
+        /// <summary>Lists the cameras again; the selected one stays when it is still there, else none is selected.</summary>
         public void Refresh()
         {
             var cams = new List<IVideoItem> { NoWebcamItem.Instance };
             cams.AddRange(CameraDevice.GetDevices().Select(M => new WebcamItem(M)));
             AvailableCams = cams;
-            SelectedCam = cams.FirstOrDefault(M => M.Name == _selectedCam?.Name && !(M is NoWebcamItem)) ?? cams.ElementAtOrDefault(1);
+            SelectedCam = cams.FirstOrDefault(M => M.Name == _selectedCam?.Name);
         }
     }
 

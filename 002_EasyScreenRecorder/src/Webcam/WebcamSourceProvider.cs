@@ -1,3 +1,4 @@
+using System.Linq;
 using EasyScreenRecorder.Video;
 
 namespace EasyScreenRecorder.Webcam
@@ -19,7 +20,12 @@ namespace EasyScreenRecorder.Webcam
 
         public override IVideoItem Source => _webcam.SelectedCam;
 
-        /// <summary>Looks for cameras again, so one plugged in since is found.</summary>
-        public override void OnSelect() => _webcam.Refresh();
+        /// <summary>Looks for cameras again, so one plugged in since is found, and takes the first when none is selected.</summary>
+        public override void OnSelect()
+        {
+            _webcam.Refresh();
+            if (_webcam.SelectedCam is NoWebcamItem)
+                _webcam.SelectedCam = _webcam.AvailableCams.ElementAtOrDefault(1);
+        }
     }
 }
