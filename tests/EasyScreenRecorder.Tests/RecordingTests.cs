@@ -83,7 +83,7 @@ namespace EasyScreenRecorder.Tests
             var format = new WaveFormat(16000, 16, 1);
             // A microphone and a speaker of another format: mixed into one track.
             var speaker = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
-            using (var writer = new FFmpegWriterProvider().GetVideoFileWriter(file, 64, 48, 10, 70, new[] { format, speaker }))
+            using (var writer = new FFmpegWriterProvider(new Settings()).GetVideoFileWriter(file, 64, 48, 10, 70, new[] { format, speaker }))
             {
                 var frames = new TestImageProvider();
                 var buffer = new byte[64 * 48 * 4];

@@ -23,11 +23,6 @@ namespace EasyScreenRecorder.FFmpeg
             _settings = Settings;
         }
 
-        /// <summary>With the default settings.</summary>
-        public FFmpegWriterProvider() : this(new Settings())
-        {
-        }
-
         public string Name => "FFmpeg";
 
         /// <summary>What it writes; shown as the selected writer.</summary>
