@@ -151,7 +151,8 @@ namespace EasyScreenRecorder.Video
                     var wait = FrameTime(frames) - _clock.Elapsed;
                     if (wait > TimeSpan.Zero && (_settings.Video.FpsLimit || !_clock.IsRunning))
                     {
-                        _stopping.Wait(wait);
+                        // Wait(TimeSpan) drops the part below a millisecond: paused, such a wait would spin until Resume.
+                        _stopping.Wait(_clock.IsRunning ? wait : TimeSpan.FromMilliseconds(10));
                         continue;
                     }
                     _imageProvider.Capture(buffer);
