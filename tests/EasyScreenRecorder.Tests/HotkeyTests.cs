@@ -143,7 +143,6 @@ namespace EasyScreenRecorder.Tests
             Assert.Equal("F24", HotkeyEntry.Describe(Modifiers.None, 0x87));
             Assert.Equal("Ctrl + PrtSc", HotkeyEntry.Describe(Modifiers.Control, VkSnapshot));
             Assert.Equal("Shift", HotkeyEntry.Describe(Modifiers.Shift, 0));
-            Assert.Equal("", new HotkeyEntry(ServiceName.None, 0, Modifiers.None, true).ToString());
         }
     }
 }

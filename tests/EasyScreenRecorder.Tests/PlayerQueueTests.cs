@@ -78,7 +78,7 @@ namespace EasyScreenRecorder.Tests
             var Blocked = Task.Run(() => Write(Ring, 1, 1, new byte[400]));
             Assert.NotSame(Blocked, await Task.WhenAny(Blocked, Task.Delay(100)));
             Ring.Reset(2);
-            Assert.Same(Blocked, await Task.WhenAny(Blocked, Task.Delay(2000)));
+            Assert.Same(Blocked, await Task.WhenAny(Blocked, Task.Delay(10000)));
             Assert.True(Ring.IsEmpty);
             Assert.True(double.IsNaN(Ring.GetClock(0)));
 

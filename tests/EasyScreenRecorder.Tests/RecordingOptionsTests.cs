@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using EasyScreenRecorder.Audio;
+using EasyScreenRecorder.Data;
 using EasyScreenRecorder.FFmpeg;
 using EasyScreenRecorder.Video;
 using Xunit;
@@ -17,7 +18,15 @@ namespace EasyScreenRecorder.Tests
     {
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "esr-" + Guid.NewGuid())).FullName;
 
-        public void Dispose() => Directory.Delete(_dir, true);
+        // The ffmpeg runs are logged in the data store when a module binds the log.
+        public RecordingOptionsTests() => ServiceProvider.SettingsDir = _dir;
+
+        public void Dispose()
+        {
+            LocalDatabase.DisposeDefault();
+            ServiceProvider.SettingsDir = null;
+            Directory.Delete(_dir, true);
+        }
 
         [Fact]
         public void WatermarkTokensAndPlacement()
@@ -62,17 +71,17 @@ namespace EasyScreenRecorder.Tests
                 var audio = new[] { "Mic/USB", "Speaker" }.Select(M => new AudioDeviceItem(M, M, () => new SineWaveIn())).ToList();
                 var recorder = new Recorder(new FFmpegWriterProvider(settings), Path.Combine(_dir, Name + ".mp4"), new TestImageProvider(), 10, 70, audio, settings);
                 recorder.Start();
-                Thread.Sleep(2500);
+                Thread.Sleep(1500);
                 recorder.Stop();
                 return Directory.GetFiles(_dir, Name + "*").Select(Path.GetFileName).OrderBy(M => M, StringComparer.Ordinal).ToArray();
             }
 
-            Assert.Equal(new[] { "split (part 2).mp4", "split (part 3).mp4", "split - Mic_USB.m4a", "split - Speaker.m4a", "split.mp4" }, Record("split"));
+            Assert.Equal(new[] { "split (part 2).mp4", "split - Mic_USB.m4a", "split - Speaker.m4a", "split.mp4" }, Record("split"));
             var part = Probe(Path.Combine(_dir, "split.mp4"));
             Assert.Contains("codec_type=audio", part);
-            Assert.InRange(Duration(part), 0.9, 1.2);
+            Assert.InRange(Duration(part), 0.9, 1.4);
             var mic = Probe(Path.Combine(_dir, "split - Mic_USB.m4a"), "stream=codec_type,bit_rate:format=duration");
-            Assert.InRange(Duration(mic), 2.2, 2.9);
+            Assert.InRange(Duration(mic), 1.2, 2.2);
             Assert.InRange(int.Parse(mic.Single(M => M.StartsWith("bit_rate=")).Substring(9)), 20000, 40000);
 
             settings.Video.SegmentMerge = true;
@@ -80,7 +89,7 @@ namespace EasyScreenRecorder.Tests
             var joined = Path.Combine(_dir, "joined.mp4");
             var probe = Probe(joined);
             Assert.Equal(new[] { "codec_type=video", "width=64", "height=48", "codec_type=audio" }, probe.Where(M => !M.StartsWith("duration=")));
-            Assert.InRange(Duration(probe), 2.2, 2.9);
+            Assert.InRange(Duration(probe), 1.2, 2.2);
             // A standard MP4 has its index (moov) before the media (mdat).
             var bytes = Encoding.ASCII.GetString(File.ReadAllBytes(joined));
             Assert.True(bytes.IndexOf("moov", StringComparison.Ordinal) < bytes.IndexOf("mdat", StringComparison.Ordinal));

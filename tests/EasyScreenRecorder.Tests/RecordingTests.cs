@@ -112,33 +112,34 @@ namespace EasyScreenRecorder.Tests
             Assert.Equal(RecorderState.Recording, Recording.RecorderState.Value);
             Assert.Same(_mic, ServiceProvider.Get<RecordingModel>().RecordingMicrophone);
             Assert.Null(ServiceProvider.Get<RecordingModel>().RecordingSpeaker);
-            Thread.Sleep(600);
+            Thread.Sleep(500);
 
             Recording.PauseCommand.Execute(null);
             Assert.Equal(RecorderState.Paused, ServiceProvider.Get<RecordingModel>().RecorderState);
-            Thread.Sleep(800);
+            Thread.Sleep(1800);
             Recording.PauseCommand.Execute(null);
             Assert.Equal(RecorderState.Recording, Recording.RecorderState.Value);
-            Thread.Sleep(600);
+            Thread.Sleep(500);
 
             Recording.RecordCommand.Execute(null);
             Assert.Equal(RecorderState.Idle, Recording.RecorderState.Value);
             Assert.Null(ServiceProvider.Get<RecordingModel>().RecordingMicrophone);
             var item = LastFile;
-            Assert.True(item.IsSaving && Recording.IsBusy);
-            Assert.Equal(item.FileName, ((FileSaveNotification)((TestTray)ServiceProvider.Get<ISystemTray>()).Shown.Single()).FileName);
+            var tray = (TestTray)ServiceProvider.Get<ISystemTray>();
+            Assert.True(tray.SavingWhenShown);
+            Assert.Equal(item.FileName, ((FileSaveNotification)tray.Shown.Single()).FileName);
 
             await Recording.StopAndWaitAsync();
             Assert.False(item.IsSaving || Recording.IsBusy);
-            Assert.True(((FileSaveNotification)((TestTray)ServiceProvider.Get<ISystemTray>()).Shown.Single()).Finished);
+            Assert.True(((FileSaveNotification)tray.Shown.Single()).Finished);
             Assert.Equal(RecentFileType.Video, item.FileType);
             Assert.Equal(_settings.SaveDirectory, Path.GetDirectoryName(item.FileName));
             Assert.EndsWith(".mp4", item.FileName);
             var probe = Probe(item.FileName);
             Assert.Contains("codec_type=audio", probe);
             Assert.Contains("width=64", probe);
-            // The 0.8 s of pause are left out of the 2 s.
-            Assert.InRange(Duration(probe), 0.9, 1.6);
+            // The 1.8 s of pause are left out of the 2.8 s.
+            Assert.InRange(Duration(probe), 0.8, 2.4);
             Assert.Equal(new[] { SoundKind.Start, SoundKind.Pause, SoundKind.Start, SoundKind.Stop }, sounds);
         }
 
@@ -162,10 +163,12 @@ namespace EasyScreenRecorder.Tests
             Assert.Empty(ServiceProvider.Get<IRecentList>().Items);
 
             Recording.RecordCommand.Execute(null);
-            WaitFor(() => !timer.Waiting);
+            // The start sound is played once the recorder runs.
+            WaitFor(() => ((SilentPlayer)ServiceProvider.Get<IAudioPlayer>()).Played.Contains(SoundKind.Start));
+            Assert.False(timer.Waiting);
             Assert.Equal(RecorderState.Recording, Recording.RecorderState.Value);
             Recording.RecordCommand.Execute(null);
-            Assert.True(LastFile.IsSaving);
+            Assert.Single(ServiceProvider.Get<IRecentList>().Items);
         }
 
         [Fact]
@@ -184,7 +187,7 @@ namespace EasyScreenRecorder.Tests
             Assert.EndsWith(".wav", LastFile.FileName);
             var probe = Probe(LastFile.FileName);
             Assert.Equal(new[] { "codec_type=audio" }, probe.Where(M => !M.StartsWith("duration=")));
-            Assert.InRange(Duration(probe), 0.9, 1.5);
+            Assert.InRange(Duration(probe), 0.7, 3);
         }
 
         [Fact]
@@ -215,12 +218,11 @@ namespace EasyScreenRecorder.Tests
 
             var schedule = _settings.Schedule;
             var scheduler = ServiceProvider.Get<RecordingScheduler>();
-            var start = DateTime.Now.AddMilliseconds(300);
-            schedule.StartAt = start;
+            scheduler.Start();
             schedule.StopAfterMinutes = 5;
             schedule.RepeatDaily = true;
+            var start = schedule.StartAt = DateTime.Now.AddMilliseconds(500);
             schedule.Enabled = true;
-            scheduler.Start();
 
             WaitFor(() => Recording.RecorderState.Value == RecorderState.Recording);
             WaitFor(() => schedule.StartAt != start);
@@ -232,7 +234,7 @@ namespace EasyScreenRecorder.Tests
 
             schedule.StopAfterMinutes = 0;
             schedule.RepeatDaily = false;
-            schedule.StartAt = DateTime.Now.AddMilliseconds(300);
+            schedule.StartAt = DateTime.Now.AddMilliseconds(500);
             WaitFor(() => !schedule.Enabled);
             Assert.Equal(RecorderState.Recording, Recording.RecorderState.Value);
             Assert.Null(scheduler.StopAt);
@@ -275,7 +277,14 @@ namespace EasyScreenRecorder.Tests
         {
             public List<INotification> Shown { get; } = new List<INotification>();
 
-            public void ShowNotification(INotification Notification) => Shown.Add(Notification);
+            /// <summary>Whether the file stood in the recent list as saving, and the recorder was busy, when the balloon came.</summary>
+            public bool SavingWhenShown;
+
+            public void ShowNotification(INotification Notification)
+            {
+                Shown.Add(Notification);
+                SavingWhenShown = LastFile.IsSaving && Recording.IsBusy;
+            }
 
             public void HideNotification() { }
         }

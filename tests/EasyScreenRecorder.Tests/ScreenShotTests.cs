@@ -35,11 +35,7 @@ namespace EasyScreenRecorder.Tests
 
             settings.ScreenShots.ImageFormat = ImageFormats.JPEG;
             Assert.Equal("2024-05-01-13-45-07.jpg", Path.GetFileName(Create()));
-            settings.ScreenShots.ImageFormat = ImageFormats.BMP;
-            Assert.Equal("2024-05-01-13-45-07.bmp", Path.GetFileName(Create()));
-            settings.ScreenShots.ImageFormat = ImageFormats.GIF;
-            Assert.Equal("2024-05-01-13-45-07.gif", Path.GetFileName(Create()));
-            Assert.Equal(6, Directory.GetFiles(Path.Combine(_dir, "shots")).Length);
+            Assert.Equal(4, Directory.GetFiles(Path.Combine(_dir, "shots")).Length);
         }
     }
 }

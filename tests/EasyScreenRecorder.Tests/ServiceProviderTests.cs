@@ -1,8 +1,10 @@
+using System;
 using EasyScreenRecorder.Models;
 using Xunit;
 
 namespace EasyScreenRecorder.Tests
 {
+    [Collection("Global")]
     public class ServiceProviderTests
     {
         public interface IClock { }
@@ -12,9 +14,10 @@ namespace EasyScreenRecorder.Tests
             public Alarm(IClock Clock) { this.Clock = Clock; }
             public IClock Clock { get; }
         }
-        public class Counter { }
         public interface IRule { }
         public class Rule : IRule { }
+        public class Label { public string Text; }
+        public interface IUnbound { }
 
         private class Module : IModule
         {
@@ -22,8 +25,7 @@ namespace EasyScreenRecorder.Tests
             {
                 Binder.Bind<IClock, Clock>(true);
                 Binder.Bind<IRule, Rule>(false);
-                Binder.BindSingleton<Counter>();
-                Binder.Bind<string>(() => "made by the factory", false);
+                Binder.Bind(() => new Label { Text = "made by the factory" });
             }
         }
 
@@ -34,14 +36,14 @@ namespace EasyScreenRecorder.Tests
 
             Assert.Same(ServiceProvider.Get<IClock>(), ServiceProvider.Get<IClock>());
             Assert.NotSame(ServiceProvider.Get<IRule>(), ServiceProvider.Get<IRule>());
-            Assert.Same(ServiceProvider.Get<Counter>(), ServiceProvider.Get<Counter>());
-            Assert.Equal("made by the factory", ServiceProvider.Get<string>());
+            Assert.Same(ServiceProvider.Get<Label>(), ServiceProvider.Get<Label>());
+            Assert.Equal("made by the factory", ServiceProvider.Get<Label>().Text);
 
             // Not bound: built anew each time, with its constructor's services injected.
             var alarm = ServiceProvider.Get<Alarm>();
             Assert.Same(ServiceProvider.Get<IClock>(), alarm.Clock);
             Assert.NotSame(alarm, ServiceProvider.Get<Alarm>());
-            Assert.Throws<System.InvalidOperationException>(() => ServiceProvider.Get<IMessageProvider>());
+            Assert.Throws<InvalidOperationException>(() => ServiceProvider.Get<IUnbound>());
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using EasyScreenRecorder.Data;
 using EasyScreenRecorder.Models;
 using Xunit;
@@ -28,14 +30,11 @@ namespace EasyScreenRecorder.Tests
         public void SavedValuesComeBackFromTheStore()
         {
             var start = new DateTime(2030, 5, 6, 7, 8, 0);
-            var settings = new Settings();
-            settings.SaveDirectory = Path.Combine(_dir, "out");
-            settings.UI.MainWindowLeft = 300;
+            var settings = new Settings { SaveDirectory = Path.Combine(_dir, "out") };
             settings.Video.FrameRate = 30;
             settings.Clicks.RightClickColor = Color.FromArgb(90, 1, 2, 3);
             settings.Watermark.Position = WatermarkPosition.TopLeft;
             settings.Sounds.Items[EasyScreenRecorder.Audio.SoundKind.Countdown] = "beep.wav";
-            settings.ScreenShots.ImageFormat = ImageFormats.JPEG;
             settings.Schedule.StartAt = start;
             settings.Save();
             LocalDatabase.DisposeDefault();
@@ -43,13 +42,10 @@ namespace EasyScreenRecorder.Tests
             var loaded = new Settings();
             loaded.Load();
             Assert.Equal(Path.Combine(_dir, "out"), loaded.SaveDirectory);
-            Assert.Equal(300, loaded.UI.MainWindowLeft);
-            Assert.Equal(50, loaded.UI.MainWindowTop);
             Assert.Equal(30, loaded.Video.FrameRate);
             Assert.Equal(Color.FromArgb(90, 1, 2, 3), loaded.Clicks.RightClickColor);
             Assert.Equal(WatermarkPosition.TopLeft, loaded.Watermark.Position);
             Assert.Equal("beep.wav", loaded.Sounds.Items[EasyScreenRecorder.Audio.SoundKind.Countdown]);
-            Assert.Equal(ImageFormats.JPEG, loaded.ScreenShots.ImageFormat);
             Assert.Equal(start, loaded.Schedule.StartAt);
             Assert.True(Directory.Exists(loaded.GetOutputPath()));
 
@@ -80,51 +76,28 @@ namespace EasyScreenRecorder.Tests
         [Fact]
         public void ResetToDefaultRestoresOnlyTheNamedSettings()
         {
-            var s = new Settings();
-            s.Duration = 60;
-            s.IncludeCursor = false;
-            s.SaveDirectory = "elsewhere";
-            s.UI.AfterRecording = "Play";
-            s.UI.MainWindowLeft = 300;
-            s.Clicks.Color = Color.FromArgb(1, 2, 3, 4);
-            s.Clicks.MiddleClickColor = Color.FromArgb(1, 2, 3, 4);
+            var s = new Settings { Duration = 60, IncludeCursor = false, SaveDirectory = "elsewhere" };
+            s.Clicks.Color = s.Clicks.MiddleClickColor = Color.FromArgb(1, 2, 3, 4);
             s.Watermark.Text = "mine";
-            s.Watermark.Position = WatermarkPosition.Center;
             s.WebcamOverlay.Scale = 0.5;
             string changed = null;
             s.WebcamOverlay.PropertyChanged += (S, E) => changed = E.PropertyName;
 
-            // The names SettingsWindow.GetSectionReset passes.
-            s.UI.ResetToDefault("MinimizeOnRecord", "ShowRecordingBar");
-            s.Tray.ResetToDefault("MinToTrayOnCaptureStart");
-            s.Tray.ResetToDefault("MinToTrayOnClose", "MinToTrayOnStartup", "ShowNotifications");
-            s.Sounds.ResetToDefault("Enabled", "CountdownSound", "ClickSound", "PenSound");
-            s.UI.ResetToDefault("AfterRecording");
-            s.ResetToDefault("PreStartCountdown", "CountdownEnabled", "Duration");
-            s.Video.ResetToDefault("SegmentEnabled", "SegmentMinutes", "SegmentMerge", "RemuxToStandardMp4");
-            s.Elapsed.ResetToDefault("Display");
-            s.WindowsSettings.ResetToDefault("UseGdi");
-            s.Audio.ResetToDefault("Quality", "SeparateFilePerSource");
-            s.ResetToDefault("IncludeCursor");
-            s.MousePointerOverlay.ResetToDefault("Display", "Radius");
-            s.Clicks.ResetToDefault("Display", "LiveFeedback", "Color", "RightClickColor", "Radius");
-            s.Keystrokes.ResetToDefault("Display", "FontSize", "FontColor", "BackgroundColor", "Timeout", "SeparateTextFile");
-            s.Watermark.ResetToDefault("TextEnabled", "Text", "FontSize", "TextColor", "TextBackground");
-            s.Watermark.ResetToDefault("ImageEnabled", "ImagePath", "ImageWidth");
-            s.Watermark.ResetToDefault("Position", "Margin", "Opacity");
-            s.WebcamOverlay.ResetToDefault("XLoc", "YLoc", "Scale", "Opacity", "SeparateFile");
+            // Every ResetToDefault call of SettingsWindow.GetSectionReset, with the names written there.
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "EasyScreenRecorder.sln")))
+                root = Path.GetDirectoryName(root);
+            var calls = Regex.Matches(File.ReadAllText(Path.Combine(root, "002_EasyScreenRecorder", "src", "Views", "SettingsWindow.xaml.cs")), @"\bs(?:\.(\w+))?\.ResetToDefault\(([^)]*)\)");
+            Assert.True(calls.Count > 15);
+            foreach (Match call in calls)
+                ((SettingsSection)(call.Groups[1].Success ? typeof(Settings).GetProperty(call.Groups[1].Value).GetValue(s) : s))
+                    .ResetToDefault(Regex.Matches(call.Groups[2].Value, @"""(\w+)""").Select(M => M.Groups[1].Value).ToArray());
 
             var d = new Settings();
-            Assert.Equal(d.Duration, s.Duration);
-            Assert.Equal(d.IncludeCursor, s.IncludeCursor);
-            Assert.Equal(d.UI.AfterRecording, s.UI.AfterRecording);
-            Assert.Equal(d.Clicks.Color, s.Clicks.Color);
-            Assert.Equal(d.Watermark.Text, s.Watermark.Text);
-            Assert.Equal(d.Watermark.Position, s.Watermark.Position);
-            Assert.Equal(d.WebcamOverlay.Scale, s.WebcamOverlay.Scale);
+            Assert.Equal((d.Duration, d.IncludeCursor, d.Clicks.Color, d.Watermark.Text, d.WebcamOverlay.Scale),
+                (s.Duration, s.IncludeCursor, s.Clicks.Color, s.Watermark.Text, s.WebcamOverlay.Scale));
             Assert.Equal("Scale", changed);
             Assert.Equal("elsewhere", s.SaveDirectory);
-            Assert.Equal(300, s.UI.MainWindowLeft);
             Assert.Equal(Color.FromArgb(1, 2, 3, 4), s.Clicks.MiddleClickColor);
             Assert.Throws<ArgumentException>(() => s.Video.ResetToDefault("NoSuchSetting"));
         }

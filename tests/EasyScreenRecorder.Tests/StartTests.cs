@@ -12,12 +12,15 @@ namespace EasyScreenRecorder.Tests
     public class StartTests : IDisposable
     {
         private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "esr-" + Guid.NewGuid())).FullName;
+        private readonly string _instanceName = "esr-test-" + Guid.NewGuid().ToString("N");
 
         public void Dispose()
         {
             LocalDatabase.DisposeDefault();
             ServiceProvider.SettingsDir = null;
             try { Directory.Delete(_dir, true); } catch (IOException) { }
+            // The lock file SingleInstanceManager keeps in the temp folder.
+            File.Delete(Path.Combine(Path.GetTempPath(), _instanceName + ".lock"));
         }
 
         /// <summary>
@@ -71,19 +74,19 @@ namespace EasyScreenRecorder.Tests
         }
 
         [Fact]
-        public void ASecondInstanceWakesTheFirstAndARestartWaitsForItToEnd()
+        public async Task ASecondInstanceWakesTheFirstAndARestartWaitsForItToEnd()
         {
-            var name = "esr-test-" + Guid.NewGuid().ToString("N");
+            var name = _instanceName;
             using var woken = new ManualResetEventSlim();
-            var first = new SingleInstanceManager(name);
+            using var first = new SingleInstanceManager(name);
             Assert.True(first.TryAcquire(TimeSpan.Zero));
             first.Listen(woken.Set);
 
-            var second = Task.Run(() =>
+            var second = await Task.Run(() =>
             {
                 using var manager = new SingleInstanceManager(name);
                 return manager.TryAcquire(TimeSpan.Zero) ? "acquired" : manager.WakeFirst() ? "woke" : "unreachable";
-            }).Result;
+            });
             Assert.Equal("woke", second);
             Assert.True(woken.Wait(TimeSpan.FromSeconds(10)));
 
@@ -92,10 +95,10 @@ namespace EasyScreenRecorder.Tests
                 using var manager = new SingleInstanceManager(name);
                 return manager.TryAcquire(TimeSpan.FromSeconds(10));
             });
-            Thread.Sleep(200);
+            await Task.Delay(200);
             Assert.False(restart.IsCompleted);
             first.Dispose();
-            Assert.True(restart.Result);
+            Assert.True(await restart);
         }
     }
 }

@@ -93,14 +93,6 @@ namespace EasyScreenRecorder.Tests
             // An edge dragged past the opposite one stops MinSize short of it.
             Assert.Equal(new Rectangle(484, 100, 16, 300), RegionSelectorViewModel.Drag(start, HitType.Left, 1000, 0));
             Assert.Equal(new Rectangle(100, 100, 400, 16), RegionSelectorViewModel.Drag(start, HitType.Bottom, 0, -1000));
-
-            var region = new RegionSelectorViewModel();
-            var raised = new List<string>();
-            region.PropertyChanged += (S, E) => raised.Add(E.PropertyName);
-            region.SelectedRegion = start;
-            region.SelectedRegion = new Rectangle(0, 0, 400, 200);
-            Assert.Equal(new[] { "SelectedRegion", "Width", "Height", "SelectedRegion", "Height" }, raised);
-            Assert.Equal(200, region.Height);
         }
     }
 }

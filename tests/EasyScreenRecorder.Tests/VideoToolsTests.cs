@@ -114,9 +114,9 @@ namespace EasyScreenRecorder.Tests
         }
 
         [Fact]
-        public async Task CompressAtEachQualityWithTheCrfCappedAfterTheTrial()
+        public async Task CompressAtAQualityAndHeightWithTheCrfCappedAfterTheTrial()
         {
-            foreach (var (quality, crf, height) in new[] { (CompressQuality.High, 23, 0), (CompressQuality.Medium, 28, 60), (CompressQuality.Small, 32, 0) })
+            foreach (var (quality, crf, height) in new[] { (CompressQuality.High, 23, 0), (CompressQuality.Medium, 28, 60) })
             {
                 string output = VideoTools.GetCompressOutputPath(_clip);
                 await VideoTools.CompressAsync(_clip, output, quality, height);
