@@ -45,13 +45,6 @@ namespace EasyScreenRecorder.Tests
             return path;
         }
 
-        private static string Probe(string File, string Entry)
-        {
-            var info = new ProcessStartInfo("/usr/bin/ffprobe", "-v error -select_streams v:0 -show_entries stream=" + Entry + " -of csv=p=0 \"" + File + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var process = Process.Start(info))
-                return process.StandardOutput.ReadToEnd().Trim();
-        }
-
         /// <summary>x264 writes its settings into the stream, so the CRF ffmpeg was given can be read from the file.</summary>
         private static int Crf(string File) =>
             (int)double.Parse(Regex.Match(Encoding.Latin1.GetString(System.IO.File.ReadAllBytes(File)), @"crf=(\d+\.\d+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
@@ -97,7 +90,7 @@ namespace EasyScreenRecorder.Tests
             string gif = VideoTools.GetGifOutputPath(_clip);
             await VideoTools.ConvertToGifAsync(_clip, gif, 10, 80);
             Assert.Equal(".gif", Path.GetExtension(gif));
-            Assert.Equal("80,60", Probe(gif, "width,height"));
+            Assert.Equal(new[] { "width=80", "height=60" }, RecordingTests.Probe(gif, "stream=width,height"));
 
             string mp3 = VideoTools.GetAudioOutputPath(_clip);
             await VideoTools.ExtractAudioAsync(_clip, mp3);
@@ -121,7 +114,7 @@ namespace EasyScreenRecorder.Tests
                 string output = VideoTools.GetCompressOutputPath(_clip);
                 await VideoTools.CompressAsync(_clip, output, quality, height);
                 Assert.Equal(crf, Crf(output));
-                Assert.Equal(height == 0 ? "160,120" : "80,60", Probe(output, "width,height"));
+                Assert.Equal(height == 0 ? new[] { "width=160", "height=120" } : new[] { "width=80", "height=60" }, RecordingTests.Probe(output, "stream=width,height"));
                 Assert.True((await VideoTools.ProbeAsync(output)).HasAudio);
             }
 
