@@ -1,9 +1,7 @@
 using System;
-using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
 using EasyScreenRecorder.Audio;
@@ -47,18 +45,7 @@ namespace EasyScreenRecorder.Models
             try
             {
                 using var provider = Source.Source?.GetImageProvider(_settings.IncludeCursor);
-                if (provider == null)
-                    return null;
-
-                var pixels = new byte[provider.Width * provider.Height * 4];
-                provider.Capture(pixels);
-
-                var bitmap = new Bitmap(provider.Width, provider.Height, PixelFormat.Format32bppRgb);
-                var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
-                // 32-bit rows have no padding, so the frame is copied in one piece.
-                Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
-                bitmap.UnlockBits(data);
-                return new GdiBitmapImage(bitmap);
+                return provider == null ? null : ScreenShot.Capture(provider);
             }
             finally
             {
