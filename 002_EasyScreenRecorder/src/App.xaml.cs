@@ -64,6 +64,7 @@ namespace EasyScreenRecorder
             if (_started)
             {
                 AppStartup.SaveSettings(ServiceProvider.Get<Settings>(), CmdOptions);
+                ServiceProvider.Dispose();
                 AppShell.TrayIcon?.Dispose();
                 PrintScreenHook.Uninstall();
                 if (!CmdOptions.NoHotkeys)

@@ -12,8 +12,6 @@ namespace EasyScreenRecorder
     {
         public Settings Settings => ServiceProvider.Get<Settings>();
 
-        public MainViewModel MainViewModel => ServiceProvider.Get<MainViewModel>();
-
         public ShellViewModel ShellViewModel => ServiceProvider.Get<ShellViewModel>();
 
         public RecordOptionsViewModel RecordOptionsViewModel => ServiceProvider.Get<RecordOptionsViewModel>();
@@ -28,8 +26,6 @@ namespace EasyScreenRecorder
         public AudioSourceViewModel AudioSourceViewModel => ServiceProvider.Get<AudioSourceViewModel>();
 
         public VideoWritersViewModel VideoWritersViewModel => ServiceProvider.Get<VideoWritersViewModel>();
-
-        public RecentViewModel RecentViewModel => ServiceProvider.Get<RecentViewModel>();
 
         public AboutViewModel AboutViewModel => ServiceProvider.Get<AboutViewModel>();
 

@@ -6,7 +6,5 @@ namespace EasyScreenRecorder.Models
     public class ClipboardService : IClipboardService
     {
         public void SetImage(IBitmapImage Image) => Clipboard.SetImage(Image.Bitmap);
-
-        public void SetText(string Text) => Clipboard.SetText(Text);
     }
 }
