@@ -98,9 +98,12 @@ namespace EasyScreenRecorder
         /// <summary>The folder of the settings and the data store; an absolute path.</summary>
         public static string SettingsDir
         {
-            get => _settingsDir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EasyScreenRecorder");
+            get => _settingsDir ?? DefaultSettingsDir;
             set => _settingsDir = value == null ? null : Path.GetFullPath(value);
         }
+
+        /// <summary>The settings folder when --settings names none.</summary>
+        public static string DefaultSettingsDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EasyScreenRecorder");
 
         public static string AppDir => AppContext.BaseDirectory;
 

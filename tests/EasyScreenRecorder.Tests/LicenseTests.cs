@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Threading.Tasks;
 using EasyScreenRecorder.Data;
@@ -17,11 +18,13 @@ namespace EasyScreenRecorder.Tests
         public LicenseTests()
         {
             ServiceProvider.SettingsDir = _dir;
+            LicenseService.StateDir = _dir;
         }
 
         public void Dispose()
         {
             LicenseService.Now = _clock;
+            LicenseService.StateDir = null;
             LocalDatabase.DisposeDefault();
             ServiceProvider.SettingsDir = null;
             try { Directory.Delete(_dir, true); } catch (IOException) { }
@@ -44,10 +47,6 @@ namespace EasyScreenRecorder.Tests
             Assert.Equal(30, LicenseService.CapFrameRate(30));
             Assert.Equal(20, LicenseService.CapCrf(20));
             Assert.True(LicenseService.DisplayParams.FpsCap >= 60 && LicenseService.DisplayParams.QualityCap >= 100);
-
-            // Setting the clock back gives no days back.
-            Assert.Equal(20, At(T0.AddDays(10)).TrialDaysLeft);
-            Assert.Equal(20, At(T0).TrialDaysLeft);
 
             int changed = 0;
             Action onChanged = () => changed++;
@@ -88,11 +87,45 @@ namespace EasyScreenRecorder.Tests
         [Fact]
         public void UnreadableTrialStartIsReportedAndGivesNoTrial()
         {
-            LocalDatabase.Default.SetJson("License.TrialStart", "\"not a date\"");
+            LocalDatabase.Open(Path.Combine(_dir, LocalDatabase.DefaultFileName)).SetJson("License.TrialStart", "\"not a date\"");
             var status = At(T0);
             Assert.True(status.TrialExpired);
             Assert.NotNull(LicenseService.LoadError);
             Assert.Equal(20, LicenseService.CapFrameRate(30));
+        }
+
+        [Fact]
+        public void NoFolderSwitchClockSetBackOrUnwritableStoreGivesATrialBack()
+        {
+            // The trial that ran out in one folder stays run out when --settings names another.
+            At(T0);
+            Assert.True(At(T0.AddDays(31)).TrialExpired);
+            string other = Path.Combine(_dir, "other");
+            AppStartup.ParseOptions(new[] { "--settings", other });
+            Assert.Equal(other, ServiceProvider.SettingsDir);
+            Assert.True(LicenseService.GetStatus().TrialExpired);
+
+            // A clock set back less than a day counts as the last time seen; two days back, the trial has run out.
+            LicenseService.StateDir = Path.Combine(_dir, "clock");
+            At(T0);
+            Assert.Equal(20, At(T0.AddDays(10)).TrialDaysLeft);
+            Assert.Equal(20, At(T0.AddDays(9.5)).TrialDaysLeft);
+            var setBack = At(T0.AddDays(8));
+            Assert.True(setBack.TrialExpired);
+            Assert.Equal(0, setBack.TrialDaysLeft);
+
+            // A trial start that can't be stored (the store refuses every write) gives no trial.
+            string refusing = Path.Combine(_dir, "refusing");
+            LocalDatabase.Open(Path.Combine(refusing, LocalDatabase.DefaultFileName)).Dispose();
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(refusing, LocalDatabase.DefaultFileName)))
+            using (var trigger = new SQLiteCommand("CREATE TRIGGER refuse BEFORE INSERT ON kv BEGIN SELECT RAISE(ABORT, 'read-only'); END;", connection))
+            {
+                connection.Open();
+                trigger.ExecuteNonQuery();
+            }
+            LicenseService.StateDir = refusing;
+            Assert.True(At(T0).TrialExpired);
+            Assert.NotNull(LicenseService.LoadError);
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using EasyScreenRecorder.Audio;
 using EasyScreenRecorder.Data;
 using EasyScreenRecorder.FFmpeg;
+using EasyScreenRecorder.Licensing;
 using EasyScreenRecorder.Models;
 using EasyScreenRecorder.Video;
 using EasyScreenRecorder.ViewModels;
@@ -28,6 +29,7 @@ namespace EasyScreenRecorder.Tests
         public RecordingTests()
         {
             ServiceProvider.SettingsDir = _dir;
+            LicenseService.StateDir = _dir;
             _settings.SaveDirectory = Path.Combine(_dir, "out");
             _settings.CountdownEnabled = false;
             _settings.Video.FrameRate = 10;
@@ -44,6 +46,7 @@ namespace EasyScreenRecorder.Tests
             _ffmpeg.Dispose();
             LocalDatabase.DisposeDefault();
             ServiceProvider.SettingsDir = null;
+            LicenseService.StateDir = null;
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 

@@ -25,12 +25,14 @@ namespace EasyScreenRecorder.Tests
         {
             // The licence state (CapCrf) lives in a fresh store, so the trial has just begun.
             ServiceProvider.SettingsDir = _dir;
+            LicenseService.StateDir = _dir;
             _clip = Generate("clip.mp4", "-f lavfi -i testsrc=size=160x120:rate=15:duration=2 -f lavfi -i sine=duration=2 -c:v libx264 -preset ultrafast -pix_fmt yuv420p -c:a aac");
         }
 
         public void Dispose()
         {
             LicenseService.Now = _clock;
+            LicenseService.StateDir = null;
             LocalDatabase.DisposeDefault();
             ServiceProvider.SettingsDir = null;
             _ffmpeg.Dispose();

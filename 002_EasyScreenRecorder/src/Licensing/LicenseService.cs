@@ -8,7 +8,7 @@ namespace EasyScreenRecorder.Licensing
     /// <summary>
     /// The licence: a 30-day trial from the first run, then the free edition, whose frame rate, quality and
     /// compression are capped at the "Medium" presets, until the licence server activates a code. The state lives in
-    /// the data store's key/value part.
+    /// the key/value part of the default settings folder's data store, whatever --settings says.
     /// </summary>
     public static class LicenseService
     {
@@ -32,9 +32,30 @@ namespace EasyScreenRecorder.Licensing
 
         private static readonly object Sync = new object();
         private static (bool, bool)? _lastState;
+        private static LocalDatabase _db;
 
         /// <summary>The clock. Only tests set it.</summary>
         internal static Func<DateTime> Now = () => DateTime.UtcNow;
+
+        /// <summary>The folder of the licence state's data store; null is the default settings folder. Only tests set it.</summary>
+        internal static string StateDir;
+
+        private static LocalDatabase Db
+        {
+            get
+            {
+                string Path = System.IO.Path.Combine(StateDir ?? ServiceProvider.DefaultSettingsDir, LocalDatabase.DefaultFileName);
+                lock (Sync)
+                {
+                    if (_db == null || _db.RequestedPath != Path)
+                    {
+                        _db?.Dispose();
+                        _db = LocalDatabase.Open(Path);
+                    }
+                    return _db;
+                }
+            }
+        }
 
         /// <summary>Raised when the status changes: activation, reset, or the trial running out.</summary>
         public static event Action Changed;
@@ -77,13 +98,14 @@ namespace EasyScreenRecorder.Licensing
 
         private static LicenseStatus Read()
         {
-            LocalDatabase Db = LocalDatabase.Default;
+            LocalDatabase Db = LicenseService.Db;
             // Without the file the trial start can't be kept, so no trial is given.
             LoadError = Db.IsInMemory ? "The licence state can't be read: the data store could not be opened." : null;
 
-            // A clock set back counts from the last time seen, so it gives no days back.
+            // A clock set back by up to a day counts from the last time seen; set back further, the trial has run out.
             DateTime Time = Now();
             DateTime Seen = Load(Db, LastSeenKey, DateTime.MinValue);
+            bool SetBack = Seen - Time > TimeSpan.FromDays(1);
             if (Seen > Time)
                 Time = Seen;
             else if (Time - Seen > TimeSpan.FromMinutes(1))
@@ -92,11 +114,13 @@ namespace EasyScreenRecorder.Licensing
             DateTime? Start = Load<DateTime?>(Db, TrialStartKey, null);
             if (Start == null && LoadError == null)
             {
-                Start = Time;
-                Db.Set(TrialStartKey, Time);
+                if (Db.TrySetJson(TrialStartKey, JsonConvert.SerializeObject(Time, LocalDatabase.JsonSettings)))
+                    Start = Time;
+                else
+                    LoadError = "The licence state can't be written: the trial start could not be stored.";
             }
-            // An unreadable trial start counts as a trial run out.
-            double DaysLeft = Start == null ? 0 : TrialDays - (Time - Start.Value).TotalDays;
+            // A trial start that can't be read or stored counts as a trial run out.
+            double DaysLeft = Start == null || SetBack ? 0 : TrialDays - (Time - Start.Value).TotalDays;
 
             Activation Record = Load<Activation>(Db, ActivationKey, null);
             bool Registered = Record != null && (Record.ExpiryDate == null || Record.ExpiryDate > Time);
@@ -134,7 +158,7 @@ namespace EasyScreenRecorder.Licensing
             if (Answer.Error != null)
                 return Answer.Error;
 
-            LocalDatabase.Default.Set(ActivationKey, new Activation { Name = Name, Email = Email, Code = Code, ExpiryDate = Answer.ExpiryDate });
+            Db.Set(ActivationKey, new Activation { Name = Name, Email = Email, Code = Code, ExpiryDate = Answer.ExpiryDate });
             GetStatus();
             return null;
         }
@@ -142,7 +166,7 @@ namespace EasyScreenRecorder.Licensing
         /// <summary>Clears the activation; the trial start stays.</summary>
         public static void Reset()
         {
-            LocalDatabase.Default.Delete(ActivationKey);
+            Db.Delete(ActivationKey);
             GetStatus();
         }
     }
