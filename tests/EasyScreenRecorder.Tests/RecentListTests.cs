@@ -83,8 +83,15 @@ namespace EasyScreenRecorder.Tests
             ServiceProvider.LoadModule(spy);
             new FileRecentItem("a.png", RecentFileType.Image).ClickCommand.Execute(null);
             new FileRecentItem("b.mp3", RecentFileType.Audio).ClickCommand.Execute(null);
-            new FileRecentItem("c.mp4", RecentFileType.Video) { IsSaving = true }.ClickCommand.Execute(null);
+            var saving = new FileRecentItem("c.mp4", RecentFileType.Video) { IsSaving = true };
+            saving.ClickCommand.Execute(null);
             Assert.Equal(new[] { "view a.png", "play b.mp3" }, spy.Calls);
+
+            // Once saved, the row's size and date line (bound to FileName) is worked out again.
+            var changed = new List<string>();
+            saving.PropertyChanged += (S, E) => changed.Add(E.PropertyName);
+            saving.IsSaving = false;
+            Assert.Contains(nameof(FileRecentItem.FileName), changed);
         }
     }
 

@@ -194,7 +194,7 @@ namespace EasyScreenRecorder.Tests
         }
 
         [Fact]
-        public void StartFailsWithoutFFmpegOrWithNothingToRecord()
+        public void StartFailsWithoutFFmpegWithNothingToRecordOrWithADeviceThatCantStart()
         {
             FFmpegService.FFmpegFolder = _dir;
             Recording.RecordCommand.Execute(null);
@@ -202,12 +202,25 @@ namespace EasyScreenRecorder.Tests
             Assert.Equal(1, ((TestFFmpegViews)ServiceProvider.Get<IFFmpegViewsProvider>()).Shown);
             FFmpegService.FFmpegFolder = _ffmpeg.Folder;
 
-            _settings.Audio.RecordMicrophone = false;
+            // A microphone that can't start: the half-started recording is closed and its files are removed.
+            var audio = ServiceProvider.Get<AudioSourceViewModel>();
+            audio.SelectedMicrophone = new AudioDeviceItem("bad", "Failing microphone", () => new FailingWaveIn());
+            Recording.RecordCommand.Execute(null);
+            Assert.Equal(RecorderState.Idle, Recording.RecorderState.Value);
+            Assert.Empty(Directory.GetFiles(_settings.SaveDirectory));
+            audio.SelectedMicrophone = _mic;
+
+            // A screen kind with no screen picked doesn't record the microphone alone.
             var sources = ServiceProvider.Get<VideoSourcesViewModel>();
+            sources.RestoreSourceKind(sources.VideoSources.OfType<ScreenSourceProvider>().Single());
+            Recording.RecordCommand.Execute(null);
+            Assert.Equal(RecorderState.Idle, Recording.RecorderState.Value);
+
+            _settings.Audio.RecordMicrophone = false;
             sources.RestoreSourceKind(sources.VideoSources.OfType<NoVideoSourceProvider>().Single());
             Recording.RecordCommand.Execute(null);
             Assert.Equal(RecorderState.Idle, Recording.RecorderState.Value);
-            Assert.Equal(Tr.Get("NothingToRecord"), ((TestMessages)ServiceProvider.MessageProvider).Errors.Single());
+            Assert.Equal(new[] { FailingWaveIn.Error, Tr.Get("NothingToRecord"), Tr.Get("NothingToRecord") }, ((TestMessages)ServiceProvider.MessageProvider).Errors);
             Assert.Empty(ServiceProvider.Get<IRecentList>().Items);
         }
 
@@ -259,7 +272,7 @@ namespace EasyScreenRecorder.Tests
                 Binder.Bind<IMessageProvider, TestMessages>();
                 Binder.BindSingleton<RecentViewModel>();
                 Binder.Bind<IRecentList>(() => ServiceProvider.Get<RecentViewModel>());
-                Binder.Bind(() => new VideoSourcesViewModel(new TestSource(), null, null, null, new NoVideoSourceProvider(), null, null, null, new TestRegion()));
+                Binder.Bind(() => new VideoSourcesViewModel(new TestSource(), new ScreenSourceProvider(null), null, null, new NoVideoSourceProvider(), null, null, null, new TestRegion()));
                 Binder.BindSingleton<AudioSourceViewModel>();
                 Binder.BindSingleton<VideoWritersViewModel>();
                 Binder.BindSingleton<TimerModel>();
@@ -384,6 +397,14 @@ namespace EasyScreenRecorder.Tests
             }
 
             public void Dispose() => _timer?.Dispose();
+        }
+
+        /// <summary>A microphone that can't start.</summary>
+        private class FailingWaveIn : SineWaveIn, IWaveIn
+        {
+            public const string Error = "The device can't start.";
+
+            void IWaveIn.StartRecording() => throw new InvalidOperationException(Error);
         }
     }
 }

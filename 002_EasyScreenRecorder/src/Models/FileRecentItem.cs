@@ -32,11 +32,18 @@ namespace EasyScreenRecorder.Models
         /// <summary>Id of the item's record in the data store; 0 while it has none.</summary>
         internal long StoreId { get; set; }
 
-        /// <summary>True while the recorder still writes the file; such an item is neither opened nor dragged.</summary>
+        /// <summary>
+        /// True while the recorder still writes the file; such an item is neither opened nor dragged. Once written, the
+        /// size and date line (bound to FileName) is worked out again.
+        /// </summary>
         public bool IsSaving
         {
             get => _isSaving;
-            set => Set(ref _isSaving, value);
+            set
+            {
+                if (Set(ref _isSaving, value) && !value)
+                    RaisePropertyChanged(nameof(FileName));
+            }
         }
 
         public bool IsSelected

@@ -39,7 +39,7 @@ namespace EasyScreenRecorder.Models
     private static readonly Dictionary<SoundKind, SoundPlayer> Players = new Dictionary<SoundKind, SoundPlayer>();
 
     /// <summary>
-    /// A kind that is not listed produces only the trailing silence.
+    /// Each kind's sound, followed by the trailing silence.
     /// </summary>
     private static byte[] CreateWav(SoundKind Kind)
     {
@@ -70,6 +70,12 @@ namespace EasyScreenRecorder.Models
         case SoundKind.Complete: // bell two-tone bright
           Bell(buf, 0, 1319, 260, 0.5f, 10);
           Bell(buf, 120, 1760, 320, 0.4f, 9);
+          break;
+        case SoundKind.Countdown: // bell: short high tick
+          Bell(buf, 0, 1568, 50, 0.4f, 70);
+          break;
+        case SoundKind.Click: // very short click
+          Bell(buf, 0, 2800, 12, 0.3f, 300);
           break;
         case SoundKind.TakeShot: // digital camera shutter (high click + low thump)
           Bell(buf, 0, 2300, 28, 0.32f, 120);

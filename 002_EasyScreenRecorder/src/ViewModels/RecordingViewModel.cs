@@ -135,6 +135,8 @@ namespace EasyScreenRecorder.ViewModels
                 catch (Exception Ex)
                 {
                     error = Ex;
+                    if (_recorder != null)
+                        Discard(_recorder);
                     _recorder = null;
                     RecordingMicrophone = RecordingSpeaker = null;
                     State.Value = Models.RecorderState.Idle;
@@ -151,7 +153,8 @@ namespace EasyScreenRecorder.ViewModels
             var item = ServiceProvider.Get<VideoSourcesViewModel>().SelectedVideoSourceKind?.Source;
             var audio = new[] { RecordingMicrophone, RecordingSpeaker }.OfType<AudioDeviceItem>().ToList();
             var imageProvider = item?.GetImageProvider(_settings.IncludeCursor);
-            if (imageProvider == null && audio.Count == 0)
+            // Only the sound-only kind records sound alone.
+            if (imageProvider == null && (audio.Count == 0 || !(item is NoVideoItem)))
                 throw new InvalidOperationException(Tr.Get("NothingToRecord"));
 
             _fileType = imageProvider == null ? RecentFileType.Audio : RecentFileType.Video;
@@ -160,6 +163,24 @@ namespace EasyScreenRecorder.ViewModels
             var webcam = imageProvider == null || item is WebcamItem ? null : ServiceProvider.Get<WebcamModel>().SelectedCam?.GetImageProvider(false);
             return new Recorder(_videoWriters.SelectedVideoWriterKind, _fileName, imageProvider,
                 LicenseService.CapFrameRate(_settings.Video.FrameRate), LicenseService.CapQuality(_settings.Video.Quality), audio, _settings, webcam);
+        }
+
+        /// <summary>A recorder that failed to start is closed as Stop closes it, and the files it began are removed.</summary>
+        private void Discard(Recorder Recorder)
+        {
+            try
+            {
+                Recorder.Stop();
+            }
+            catch (Exception)
+            {
+                // Without its start the file can't be finished; it is removed below.
+            }
+            // The file, its parts ("name (part 2).mp4"), its side files ("name - webcam.mp4") and their temporary files.
+            var name = Path.GetFileNameWithoutExtension(_fileName);
+            foreach (var pattern in new[] { ".*", " - *", " (part *" })
+                foreach (var file in Directory.GetFiles(Path.GetDirectoryName(_fileName), name + pattern))
+                    File.Delete(file);
         }
 
         /// <summary>Named from the date and time; a name on disk or in the recent list (still saving) gets a number.</summary>

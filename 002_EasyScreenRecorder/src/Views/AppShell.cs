@@ -38,6 +38,7 @@ namespace EasyScreenRecorder.Views
 
         private static TrayIcon _trayIcon;
         private static RecordingBar _recordingBar;
+        private static RecorderState _lastState;
         private static DispatcherTimer _idleTimer;
         private static bool _exitInProgress;
         private static bool _exiting;
@@ -129,6 +130,8 @@ namespace EasyScreenRecorder.Views
 
         private static void OnRecorderStateChanged(RecorderState State)
         {
+            var Previous = _lastState;
+            _lastState = State;
             if (State == RecorderState.Stopped)
             {
                 _recordingBar?.Close();
@@ -142,7 +145,8 @@ namespace EasyScreenRecorder.Views
             // Any state other than Stopped counts as active and stops the idle release.
             CancelIdle();
 
-            if (ServiceProvider.Get<Settings>().Tray.MinToTrayOnCaptureStart)
+            // Only a recording that starts hides the main window; a pause or a resume doesn't.
+            if (Previous == RecorderState.Idle && ServiceProvider.Get<Settings>().Tray.MinToTrayOnCaptureStart)
                 MainWindow.Instance?.Hide();
 
             // The setting is read on each state change. Turning it off mid-recording does not
