@@ -26,10 +26,11 @@ public sealed class PenSoundPlayer : IDisposable
         catch
         {
         }
+        WaveOutEvent? output = null;
         try
         {
             PenScratchProvider synth = new(44_100, 2);
-            WaveOutEvent output = new()
+            output = new()
             {
                 DesiredLatency = 80,
                 NumberOfBuffers = 3
@@ -40,6 +41,8 @@ public sealed class PenSoundPlayer : IDisposable
         }
         catch
         {
+            // As in CreateWasapi, the output that failed is released here.
+            output?.Dispose();
             return null;
         }
     }

@@ -549,12 +549,12 @@ namespace EasyScreenRecorder.ViewModels
         }
 
         /// <summary>
-        /// Only the record and pause hotkeys are watched here. A screenshot hotkey change refreshes
-        /// only through the hotkey collection event or a language change.
+        /// Only the record, pause and screenshot hotkeys are watched here, the ones the tooltips show.
         /// </summary>
         private void OnShellChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(ShellViewModel.RecordHotkey) || e.PropertyName == nameof(ShellViewModel.PauseHotkey))
+            if (e.PropertyName == nameof(ShellViewModel.RecordHotkey) || e.PropertyName == nameof(ShellViewModel.PauseHotkey)
+                || e.PropertyName == nameof(ShellViewModel.ScreenShotHotkey))
                 RefreshHotkeys();
         }
 

@@ -210,6 +210,11 @@ namespace EasyScreenRecorder.ViewModels
                     // 2L << 30 is 2,147,483,648 bytes.
                     this.IsDiskLow = free < 2L << 30;   // <2GB
                 }
+                else
+                {
+                    this.DiskFreeText = "";
+                    this.IsDiskLow = false;
+                }
             }
             catch
             {

@@ -75,6 +75,7 @@ namespace EasyScreenRecorder.Views
         readonly Settings _settings;
         static SettingsWindow _instance;
         bool _populatingThemes;
+        bool _selectingCorner;
 
         SettingsWindow()
         {
@@ -182,11 +183,13 @@ namespace EasyScreenRecorder.Views
             int horizontal = _settings.WebcamOverlay.XLoc >= 0.5 ? 1 : 0;
             int vertical = _settings.WebcamOverlay.YLoc >= 0.5 ? 1 : 0;
             string tag = horizontal + "," + vertical;
-            // If no item carries the tag, the selection is cleared, and the change handler then
-            // leaves the stored location untouched.
+            // If no item carries the tag, the selection is cleared. Either way the change handler
+            // leaves the stored location untouched, so a location between corners is kept.
+            _selectingCorner = true;
             WebcamCorner.SelectedItem = WebcamCorner.Items
                 .OfType<ComboBoxItem>()
                 .FirstOrDefault(M => (string)M.Tag == tag);
+            _selectingCorner = false;
         }
 
         /// <summary>Writes the picked corner back into the webcam-overlay settings.</summary>
@@ -194,7 +197,7 @@ namespace EasyScreenRecorder.Views
         {
             ComboBoxItem item;
             string tag;
-            if ((item = WebcamCorner.SelectedItem as ComboBoxItem) == null || (tag = item.Tag as string) == null)
+            if (_selectingCorner || (item = WebcamCorner.SelectedItem as ComboBoxItem) == null || (tag = item.Tag as string) == null)
                 return;
             string[] parts = tag.Split(',');
             // The tags hold only "0" and "1", which parse the same in every culture, so a picked

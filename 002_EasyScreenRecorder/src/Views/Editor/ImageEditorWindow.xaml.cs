@@ -149,6 +149,8 @@ namespace EasyScreenRecorder.Views.Editor
         /// applied crop.
         /// </summary>
         private Rect? _cropRect;
+        /// <summary>The selection a press landed in, kept when that press selects nothing new.</summary>
+        private Rect? _cropPressed;
 
         // Dragging
         private bool _dragging;
@@ -631,13 +633,16 @@ namespace EasyScreenRecorder.Views.Editor
                     break;
 
                 case EditorTool.Crop:
-                    // Any other press discards the current selection and starts a new one.
+                    // Any other press starts a new selection. A press inside the current one
+                    // keeps it unless it drags a new one, so the second click of a double-click
+                    // still finds it.
                     if(ClickCount == 2 && _cropRect is Rect rect && rect.Contains(p))
                     {
                         ApplyCrop();
                         return;
                     }
                     _dragStart = ClampToImage(p);
+                    _cropPressed = _cropRect is Rect pressed && pressed.Contains(p) ? pressed : null;
                     _cropRect = null;
                     UpdateCropChip();
                     break;
@@ -749,10 +754,12 @@ namespace EasyScreenRecorder.Views.Editor
 
             if(_tool == EditorTool.Crop)
             {
-                // Selections under 4 px on either side are dropped, so a plain click clears the
-                // selection.
+                // Selections under 4 px on either side are dropped, so a plain click outside the
+                // selection clears it and one inside keeps it.
                 if(_cropRect is Rect rect && (rect.Width < 4 || rect.Height < 4))
                     _cropRect = null;
+                _cropRect ??= _cropPressed;
+                _cropPressed = null;
                 OverlayLayer.InvalidateVisual();
                 UpdateCropChip();
                 return;
