@@ -187,7 +187,12 @@ public partial class MainWindow : AppWindow
 
     private void SaveFolderBrowse_Click(object Sender, RoutedEventArgs E)
     {
-        var Dialog = new Microsoft.Win32.OpenFolderDialog { InitialDirectory = _settings.GetOutputPath() };
+        string Initial;
+        // A saved folder on a drive that is gone can't be created; the dialog then opens in Videos
+        // so another folder can be picked.
+        try { Initial = _settings.GetOutputPath(); }
+        catch { Initial = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos); }
+        var Dialog = new Microsoft.Win32.OpenFolderDialog { InitialDirectory = Initial };
         if (Dialog.ShowDialog(this) == true)
             _settings.SaveDirectory = Dialog.FolderName;
     }

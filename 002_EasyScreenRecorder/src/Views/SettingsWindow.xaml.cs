@@ -105,6 +105,9 @@ namespace EasyScreenRecorder.Views
                     E.Handled = true;
                 }
             };
+            // A number box takes its typed text only when it loses the focus, so moving the focus
+            // hands that text on before Closed saves.
+            Closing += (S, E) => NavList.Focus();
             Closed += (S, E) =>
             {
                 // Both events live beyond this window. Without unsubscribing, they would keep a

@@ -453,8 +453,10 @@ namespace EasyScreenRecorder.Views.Editor
             // while a text is being created the new color applies to it
             if(_textBox != null)
             {
-                // CommitText reads the color back from this brush.
+                // CommitText reads the color back from this brush. The focus goes back to the box,
+                // so the next keys are typed, not taken as shortcuts.
                 _textBox.Foreground = new SolidColorBrush(C);
+                _ = _textBox.Focus();
                 return;
             }
 
@@ -494,8 +496,9 @@ namespace EasyScreenRecorder.Views.Editor
             // Changes the font size
             if(_textBox != null)
             {
-                // CommitText reads the size back from the box.
+                // CommitText reads the size back from the box, which gets the focus back as in SetColor.
                 _textBox.FontSize = _sizes.FontSize(level);
+                _ = _textBox.Focus();
                 return;
             }
             if(_selected != null)
