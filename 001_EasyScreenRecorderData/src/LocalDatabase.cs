@@ -3,7 +3,6 @@ using Newtonsoft.Json.Converters;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
 using System.Diagnostics;
@@ -647,7 +646,7 @@ namespace EasyScreenRecorder.Data
                         {
                             // The command is prepared once and only the parameter value changes
                             // per row.
-                            SQLiteParameter Data = Command.Parameters.Add("@data", System.Data.DbType.String);
+                            SQLiteParameter Data = Command.Parameters.Add("@data", DbType.String);
                             Command.Parameters.AddWithValue("@now", Now);
                             foreach (string Json in Rows)
                             {
@@ -701,8 +700,8 @@ namespace EasyScreenRecorder.Data
                 {
                     using (SQLiteCommand Command = LocalDatabase.Command(C, "INSERT OR REPLACE INTO \"" + Table + "\" (id, data, created_at, updated_at) VALUES (@id, @data, @now, @now);", Transaction))
                     {
-                        SQLiteParameter Id = Command.Parameters.Add("@id", System.Data.DbType.Int64);
-                        SQLiteParameter Data = Command.Parameters.Add("@data", System.Data.DbType.String);
+                        SQLiteParameter Id = Command.Parameters.Add("@id", DbType.Int64);
+                        SQLiteParameter Data = Command.Parameters.Add("@data", DbType.String);
                         Command.Parameters.AddWithValue("@now", LocalDatabase.Now());
                         foreach ((long RowId, string Json) in Batch)
                         {
@@ -735,7 +734,7 @@ namespace EasyScreenRecorder.Data
                 {
                     using (SQLiteCommand Command = LocalDatabase.Command(C, "DELETE FROM \"" + Table + "\" WHERE id = @id;", Transaction))
                     {
-                        SQLiteParameter Id = Command.Parameters.Add("@id", System.Data.DbType.Int64);
+                        SQLiteParameter Id = Command.Parameters.Add("@id", DbType.Int64);
                         foreach (long RowId in Batch)
                         {
                             Id.Value = RowId;
