@@ -14,11 +14,11 @@ namespace EasyScreenRecorder.Player
             int Index = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, null, 0);
             if (Index < 0) return;
             AVCodecContext* Context = OpenDecoder(Index, true);
-            if ((nint)Context == 0) return;
+            if (Context == null) return;
             _videoContext = Context;
             if (Context->width <= 0 || Context->height <= 0) return;
 
-            AVStream* Stream = (*_format).streams[Index];
+            AVStream* Stream = _format->streams[Index];
             _videoTimeBase = ffmpeg.av_q2d(Stream->time_base);
             AVRational Rate = ffmpeg.av_guess_frame_rate(_format, Stream, null);
             if (Rate.num > 0 && Rate.den > 0) _frameDuration = Rate.den / (double)Rate.num;
@@ -39,11 +39,11 @@ namespace EasyScreenRecorder.Player
             int Index = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_AUDIO, -1, _videoIndex, null, 0);
             if (Index < 0) return;
             AVCodecContext* Context = OpenDecoder(Index, false);
-            if ((nint)Context == 0) { AudioError = "Can't open the audio decoder."; return; }
+            if (Context == null) { AudioError = "Can't open the audio decoder."; return; }
             _audioContext = Context;
             _inputRate = Context->sample_rate;
             if (_inputRate <= 0 || Context->ch_layout.nb_channels <= 0) { AudioError = "Unknown audio format."; return; }
-            _audioTimeBase = ffmpeg.av_q2d((*_format).streams[Index]->time_base);
+            _audioTimeBase = ffmpeg.av_q2d(_format->streams[Index]->time_base);
             _outputRate = Math.Max(8000, Math.Min(48000, _inputRate));
 
             // Any input is converted to the ring's 16-bit interleaved stereo.

@@ -80,7 +80,7 @@ namespace EasyScreenRecorder.Player
         bool _hasAudio, _hasVideo, _playing, _audioFallback, _finished, _needFirstFrame = true;
         double _frozen, _swBase;
 
-        unsafe FFmpegPlayer() { }
+        FFmpegPlayer() { }
 
         public event Action Ended;
 
@@ -140,8 +140,8 @@ namespace EasyScreenRecorder.Player
 
             // FFmpeg reports start_time and duration in microseconds (AV_TIME_BASE); e.g. 1500000
             // becomes 1.5 s.
-            _startTime = (*_format).start_time != ffmpeg.AV_NOPTS_VALUE ? (*_format).start_time / 1e6 : 0;
-            Duration = (*_format).duration > 0 ? (*_format).duration / 1e6 : 0;
+            _startTime = _format->start_time != ffmpeg.AV_NOPTS_VALUE ? _format->start_time / 1e6 : 0;
+            Duration = _format->duration > 0 ? _format->duration / 1e6 : 0;
 
             OpenVideo();
             OpenAudio();
@@ -164,11 +164,11 @@ namespace EasyScreenRecorder.Player
 
         unsafe AVCodecContext* OpenDecoder(int StreamIndex, bool MultiThread)
         {
-            AVStream* Stream = (*_format).streams[StreamIndex];
-            AVCodec* Codec = ffmpeg.avcodec_find_decoder((*Stream->codecpar).codec_id);
-            if ((nint)Codec == 0) return null;
+            AVStream* Stream = _format->streams[StreamIndex];
+            AVCodec* Codec = ffmpeg.avcodec_find_decoder(Stream->codecpar->codec_id);
+            if (Codec == null) return null;
             AVCodecContext* Context = ffmpeg.avcodec_alloc_context3(Codec);
-            if ((nint)Context == 0) return null;
+            if (Context == null) return null;
             if (ffmpeg.avcodec_parameters_to_context(Context, Stream->codecpar) < 0) { ffmpeg.avcodec_free_context(&Context); return null; }
             // Gives the decoder the stream's time base so best_effort_timestamp is in stream
             // units, converted with _videoTimeBase.
@@ -374,7 +374,7 @@ namespace EasyScreenRecorder.Player
                     AVPacket* Owned = ffmpeg.av_packet_alloc();
                     ffmpeg.av_packet_move_ref(Owned, Packet);
                     // Account a little above the compressed size to cover codec layout padding.
-                    PutBlocking(Queue, new PacketItem { Kind = PacketKind.Packet, Packet = Owned, Serial = Serial, Size = (int)Owned->size + 64 });
+                    PutBlocking(Queue, new PacketItem { Kind = PacketKind.Packet, Packet = Owned, Serial = Serial, Size = Owned->size + 64 });
                 }
             }
             finally { ffmpeg.av_packet_free(&Packet); }
@@ -428,8 +428,8 @@ namespace EasyScreenRecorder.Player
             {
                 try
                 {
-                    long BestTimestamp = (*Frame).best_effort_timestamp;
-                    if (BestTimestamp == ffmpeg.AV_NOPTS_VALUE) BestTimestamp = (*Frame).pts;
+                    long BestTimestamp = Frame->best_effort_timestamp;
+                    if (BestTimestamp == ffmpeg.AV_NOPTS_VALUE) BestTimestamp = Frame->pts;
                     double Pts = BestTimestamp != ffmpeg.AV_NOPTS_VALUE ? BestTimestamp * _videoTimeBase - _startTime
                         : (double.IsNaN(LastPts) ? DropBefore : LastPts + _frameDuration);
                     LastPts = Pts;
@@ -444,19 +444,19 @@ namespace EasyScreenRecorder.Player
 
                     // Reuses the scaler unless source size or format changes, which happens
                     // mid-stream on some files.
-                    _sws = ffmpeg.sws_getCachedContext(_sws, (*Frame).width, (*Frame).height, (AVPixelFormat)(*Frame).format,
+                    _sws = ffmpeg.sws_getCachedContext(_sws, Frame->width, Frame->height, (AVPixelFormat)Frame->format,
                         Target.Width, Target.Height, AVPixelFormat.AV_PIX_FMT_BGRA, ffmpeg.SWS_BILINEAR, null, null, null);
-                    if ((nint)_sws == 0) { _frames.Release(Target); continue; }
+                    if (_sws == null) { _frames.Release(Target); continue; }
 
                     for (uint i = 0; i < 4; i++)
                     {
-                        _scaleSource[i] = (*Frame).data[i];
-                        _scaleSourceStride[i] = (*Frame).linesize[i];
+                        _scaleSource[i] = Frame->data[i];
+                        _scaleSourceStride[i] = Frame->linesize[i];
                     }
                     // BGRA is packed, so only plane 0 of the destination is used.
                     _scaleDestination[0] = (byte*)Target.Data;
                     _scaleDestinationStride[0] = Target.Stride;
-                    ffmpeg.sws_scale(_sws, _scaleSource, _scaleSourceStride, 0, (*Frame).height, _scaleDestination, _scaleDestinationStride);
+                    ffmpeg.sws_scale(_sws, _scaleSource, _scaleSourceStride, 0, Frame->height, _scaleDestination, _scaleDestinationStride);
 
                     Target.Pts = Pts;
                     _frames.Publish(Target, Serial);
@@ -512,12 +512,12 @@ namespace EasyScreenRecorder.Player
             {
                 try
                 {
-                    long BestTimestamp = (*Frame).best_effort_timestamp;
-                    if (BestTimestamp == ffmpeg.AV_NOPTS_VALUE) BestTimestamp = (*Frame).pts;
+                    long BestTimestamp = Frame->best_effort_timestamp;
+                    if (BestTimestamp == ffmpeg.AV_NOPTS_VALUE) BestTimestamp = Frame->pts;
                     double Time = BestTimestamp != ffmpeg.AV_NOPTS_VALUE ? BestTimestamp * _audioTimeBase - _startTime
                         : (double.IsNaN(LastEnd) ? DropBefore : LastEnd);
 
-                    int Input = (*Frame).nb_samples;
+                    int Input = Frame->nb_samples;
                     // Output samples can exceed input by the resampler's buffered delay and rate
                     // ratio; e.g. 1024 samples at 44100→48000 with no delay need 1114, plus 64
                     // spare.
@@ -535,7 +535,7 @@ namespace EasyScreenRecorder.Player
                     }
 
                     byte* OutputPointer = (byte*)_audioBuffer;
-                    int Written = ffmpeg.swr_convert(_swr, &OutputPointer, OutputCapacity, (*Frame).extended_data, Input);
+                    int Written = ffmpeg.swr_convert(_swr, &OutputPointer, OutputCapacity, Frame->extended_data, Input);
                     if (Written <= 0) continue;
                     double Duration = (double)Written / _outputRate;
                     // Updated before dropping so timestamp-less frames after a dropped one still
@@ -575,12 +575,12 @@ namespace EasyScreenRecorder.Player
             if (!Quiescent) return;
             _videoPackets.Clear();
             _audioPackets.Clear();
-            if ((nint)_sws != 0) { ffmpeg.sws_freeContext(_sws); _sws = null; }
-            if ((nint)_swr != 0) { SwrContext* Swr = _swr; ffmpeg.swr_free(&Swr); _swr = null; }
-            if ((nint)_videoContext != 0) { AVCodecContext* Context = _videoContext; ffmpeg.avcodec_free_context(&Context); _videoContext = null; }
-            if ((nint)_audioContext != 0) { AVCodecContext* Context = _audioContext; ffmpeg.avcodec_free_context(&Context); _audioContext = null; }
+            if (_sws != null) { ffmpeg.sws_freeContext(_sws); _sws = null; }
+            if (_swr != null) { SwrContext* Swr = _swr; ffmpeg.swr_free(&Swr); _swr = null; }
+            if (_videoContext != null) { AVCodecContext* Context = _videoContext; ffmpeg.avcodec_free_context(&Context); _videoContext = null; }
+            if (_audioContext != null) { AVCodecContext* Context = _audioContext; ffmpeg.avcodec_free_context(&Context); _audioContext = null; }
             // The format context is closed last, after the decoders that read from its streams.
-            if ((nint)_format != 0) { AVFormatContext* Format = _format; ffmpeg.avformat_close_input(&Format); _format = null; }
+            if (_format != null) { AVFormatContext* Format = _format; ffmpeg.avformat_close_input(&Format); _format = null; }
             if (_audioBuffer != IntPtr.Zero) { Marshal.FreeHGlobal(_audioBuffer); _audioBuffer = IntPtr.Zero; }
             _frames?.Dispose();
         }
