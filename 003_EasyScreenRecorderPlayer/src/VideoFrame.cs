@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -42,9 +43,9 @@ namespace EasyScreenRecorder.Player
     internal sealed class FrameQueue : IDisposable
     {
         readonly object _lock = new object();
-        readonly System.Collections.Generic.Queue<VideoFrame> _ready = new System.Collections.Generic.Queue<VideoFrame>();
-        readonly System.Collections.Generic.Stack<VideoFrame> _free = new System.Collections.Generic.Stack<VideoFrame>();
-        readonly System.Collections.Generic.List<VideoFrame> _all = new System.Collections.Generic.List<VideoFrame>();
+        readonly Queue<VideoFrame> _ready = new Queue<VideoFrame>();
+        readonly Stack<VideoFrame> _free = new Stack<VideoFrame>();
+        readonly List<VideoFrame> _all = new List<VideoFrame>();
         /// <summary>
         /// Frames published with another serial return to the free stack instead of becoming ready.
         /// </summary>

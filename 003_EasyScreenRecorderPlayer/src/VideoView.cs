@@ -74,7 +74,7 @@ namespace EasyScreenRecorder.Player
             if (P.HasVideo)
             {
                 // The bitmap size comes from the output size; Draw skips frames of any other size.
-                _bitmap = new WriteableBitmap(P.OutputWidth, P.OutputHeight, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
+                _bitmap = new WriteableBitmap(P.OutputWidth, P.OutputHeight, 96, 96, PixelFormats.Bgr32, null);
                 _image.Source = _bitmap;
             }
             Wake();
@@ -158,8 +158,8 @@ namespace EasyScreenRecorder.Player
             B.Lock();
             try
             {
-                byte* SrcBuf = (byte*)(void*)Frame.Data;
-                byte* DstBuf = (byte*)(void*)B.BackBuffer;
+                byte* SrcBuf = (byte*)Frame.Data;
+                byte* DstBuf = (byte*)B.BackBuffer;
                 int DstStride = B.BackBufferStride;
                 long RowBytes = Frame.Width * 4L;
                 // With matching strides the whole image is copied in one call; otherwise rows are
