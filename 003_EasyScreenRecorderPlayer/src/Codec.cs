@@ -57,11 +57,11 @@ namespace EasyScreenRecorder.Player
                 // end of stream.
                 if (_items.Count == 0) Monitor.Wait(_lock, Milliseconds);
                 if (_items.Count == 0) return null;
-                var I = _items.Dequeue();
-                _bytes -= I.Size;
+                var Item = _items.Dequeue();
+                _bytes -= Item.Size;
                 // Wakes producers blocked in WaitForSpace now that bytes were released.
                 Monitor.PulseAll(_lock);
-                return I;
+                return Item;
             }
         }
 
