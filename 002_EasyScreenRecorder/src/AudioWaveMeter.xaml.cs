@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 
-using CP = System.Windows.Media.Brushes;
-
 namespace EasyScreenRecorder
 {
     /// <summary>5-bar mini level meter showing recent mic input level.</summary>
@@ -16,7 +14,7 @@ namespace EasyScreenRecorder
 
         public static readonly DependencyProperty ForegroundProperty =
             DependencyProperty.Register(nameof(Foreground), typeof(Brush), typeof(AudioWaveMeter),
-            new FrameworkPropertyMetadata(CP.White, FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(Brushes.White, FrameworkPropertyMetadataOptions.AffectsRender));
         public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
 
         readonly double[] _history = new double[Bars];
