@@ -24,7 +24,7 @@ namespace EasyScreenRecorder
             if (this._contentLoaded)
                 return;
             this._contentLoaded = true;
-            Application.LoadComponent((object) this, new Uri("/EasyScreenRecorder;component/controls/stripedborder.xaml", UriKind.Relative));
+            Application.LoadComponent(this, new Uri("/EasyScreenRecorder;component/controls/stripedborder.xaml", UriKind.Relative));
         }
 
         [DebuggerNonUserCode]
