@@ -119,8 +119,8 @@ namespace EasyScreenRecorder
                 // Stopping inside Tick makes the timer one-shot, so the revert runs once.
                 _copiedTimer.Stop();
                 CopyText.Text = Tr.Get("QuickCopyFile");
-                if (this.TryFindResource("Icon.Copy") is System.Windows.Media.Geometry CopyIcon0)
-                    CopyIcon.Data = CopyIcon0;
+                if (this.TryFindResource("Icon.Copy") is System.Windows.Media.Geometry Copy)
+                    CopyIcon.Data = Copy;
             };
             _copiedTimer.Start();
         }
