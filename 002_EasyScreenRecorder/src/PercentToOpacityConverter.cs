@@ -11,8 +11,7 @@ namespace EasyScreenRecorder
         public override object Convert(object Value, Type TargetType, object Parameter, CultureInfo Culture)
         {
             // For example, 35 gives 0.35. Doubles and null give fully opaque.
-            double V = Value is int I ? I / 100.0 : 1.0;
-            return V;
+            return Value is int I ? I / 100.0 : 1.0;
         }
     }
 }

@@ -12,9 +12,7 @@ namespace EasyScreenRecorder
         public override object Convert(object Value, Type TargetType, object Parameter, CultureInfo Culture)
         {
             // The recording draws the same text (OverlayRules.ExpandWatermark).
-            DateTime Now = DateTime.Now;
-            string S = Value as string ?? "";
-            return Video.OverlayRules.ExpandWatermark(S, Now);
+            return Video.OverlayRules.ExpandWatermark(Value as string ?? "", DateTime.Now);
         }
     }
 }
