@@ -63,8 +63,8 @@ public sealed class PenScratchProvider : ISampleProvider
         _release = Coefficient(0.025);
         // A one-pole smoother with time constant 1/(2π·7 Hz), so the wobble drifts at roughly 7
         // Hz; the second one drifts at roughly 1.5 Hz.
-        _wobbleCoef = Coefficient(1.0 / (2 * 3.141592653589793 * 7));
-        _wobbleCoef2 = Coefficient(1.0 / (2 * 3.141592653589793 * 1.5));
+        _wobbleCoef = Coefficient(1.0 / (2 * Math.PI * 7));
+        _wobbleCoef2 = Coefficient(1.0 / (2 * Math.PI * 1.5));
         // At 44100 Hz this is 2646 samples; when no Move arrives for that long, the sound gates
         // off even while the pen stays down.
         _stillSamples = (int)(StillSeconds * SampleRate);
@@ -330,7 +330,7 @@ public sealed class PenScratchProvider : ISampleProvider
         {
             // Caps the centre frequency at 0.45 of the sample rate so w0 stays below Nyquist and
             // the filter stays stable at low sample rates.
-            double w0 = 2 * 3.141592653589793 * Math.Min(Frequency, SampleRate * 0.45) / SampleRate;
+            double w0 = 2 * Math.PI * Math.Min(Frequency, SampleRate * 0.45) / SampleRate;
             double alpha = Math.Sin(w0) / (2 * Q);
             double norm = 1 + alpha;
             _b0 = alpha / norm;
@@ -341,7 +341,7 @@ public sealed class PenScratchProvider : ISampleProvider
         }
         public void SetLowPass(double SampleRate, double Frequency, double Q)
         {
-            double w0 = 2 * 3.141592653589793 * Math.Min(Frequency, SampleRate * 0.45) / SampleRate;
+            double w0 = 2 * Math.PI * Math.Min(Frequency, SampleRate * 0.45) / SampleRate;
             double alpha = Math.Sin(w0) / (2 * Q);
             double cos = Math.Cos(w0);
             double norm = 1 + alpha;
