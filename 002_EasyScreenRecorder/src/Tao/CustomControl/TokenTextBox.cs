@@ -23,7 +23,7 @@ namespace Tao.CustomControl
         /// removal click from a click elsewhere on the chip.
         /// </summary>
         const string RemoveTag = "TokenTextBox.Remove";
-        static readonly bool ClaudeTheme = EasyScreenRecorder.Models.ThemeManager.Current == "Claude";
+        static readonly bool ClaudeTheme = EasyScreenRecorder.Models.ThemeManager.Current == EasyScreenRecorder.Models.ThemeManager.Claude;
         /// <summary>
         /// The brushes are frozen because they are static and shared by every chip in every
         /// instance.
