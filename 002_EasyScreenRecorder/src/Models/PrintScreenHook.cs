@@ -65,7 +65,7 @@ static class PrintScreenHook
         _dispatcher = Dispatcher.CurrentDispatcher;
         Settings.UI.PropertyChanged += (S, E) =>
         {
-            if (E.PropertyName == "PrintScreenOpensCaptureToolbar")
+            if (E.PropertyName == nameof(Settings.UI.PrintScreenOpensCaptureToolbar))
             {
                 Apply();
             }
