@@ -43,7 +43,7 @@ namespace EasyScreenRecorder.ViewModels
             this._settings = Settings;
             this._region = Region;
             this.Scheduler = Scheduler;
-            ((INotifyPropertyChanged)this._settings.Video).PropertyChanged += (s, e) =>
+            this._settings.Video.PropertyChanged += (s, e) =>
             {
                 // QualityPreset is computed from FrameRate and Quality, so a change to either must
                 // re-raise it.
@@ -57,7 +57,7 @@ namespace EasyScreenRecorder.ViewModels
                     this.RaisePropertyChanged(nameof(RegionSizeText));
             };
 
-            ((INotifyPropertyChanged)this._settings).PropertyChanged += (s, e) =>
+            this._settings.PropertyChanged += (s, e) =>
             {
                 // A new save directory can be on another drive, so free space is measured again.
                 if (e.PropertyName == nameof(Settings.SaveDirectory))
