@@ -470,7 +470,7 @@ static class ChalkTexture
 				var Top = Lattice[(GY0 * Cells) + GX0] + ((Lattice[(GY0 * Cells) + GX1] - Lattice[(GY0 * Cells) + GX0]) * FX);
 				var Bottom = Lattice[(GY1 * Cells) + GX0] + ((Lattice[(GY1 * Cells) + GX1] - Lattice[(GY1 * Cells) + GX0]) * FX);
 
-				Target[(Y * Size) + X] += (float) (Top + ((Bottom - Top) * FY)) * Amplitude;
+				Target[(Y * Size) + X] += (Top + ((Bottom - Top) * FY)) * Amplitude;
 			}
 		}
 	}
