@@ -66,7 +66,7 @@ namespace EasyScreenRecorder.Views.Overlays
             _color = Color;
             _size = Size;
             //马克笔是分段整体画在一张透明层上再整体做不透明度，开笔时就定下
-            _root.Opacity = Style == PenStyle.Marker ? 0.78 : 1;
+            _root.Opacity = Style == PenStyle.Marker ? PenStyleRenderer.MarkerOpacity : 1;
             _points.Add(Start);
             _widths.Add(Width);
             IsActive = true;
