@@ -71,8 +71,7 @@ public partial class CountdownOverlay
 		if (_timer == null || !_timer.Waiting)
 			return;
 
-		var Recording = ServiceProvider.Get<RecordingViewModel>();
-		Recording.RecordCommand.ExecuteIfCan();
+		ServiceProvider.Get<RecordingViewModel>().RecordCommand.ExecuteIfCan();
 	}
 
 	IntPtr _hwnd;
