@@ -135,12 +135,12 @@ public sealed class ClickRippleOverlay : Window
     }
 
     /// <summary>
-    /// Any state but Disconnected cancels a pending release. Disconnected with a non-empty pool
+    /// Any state but Idle cancels a pending release. Idle with a non-empty pool
     /// restarts the 1560 ms countdown, so a quick stop and start keeps the windows.
     /// </summary>
     static void OnRecorderStateChanged(RecorderState State)
     {
-        if (State != RecorderState.Disconnected)
+        if (State != RecorderState.Idle)
         {
             _releaseTimer?.Stop();
             return;
