@@ -126,12 +126,12 @@ public sealed class ClickRippleOverlay : Window
         if (Free != null) return Free;
         if (Pool.Count >= PoolSize) return Pool.OrderBy(M => M._playId).First();
 
-        var Mask = new ClickRippleOverlay();
+        var Overlay = new ClickRippleOverlay();
         // Creating the handle raises SourceInitialized now, so capture exclusion, click-through
         // and the DPI lock apply before the first placement.
-        new WindowInteropHelper(Mask).EnsureHandle();
-        Pool.Add(Mask);
-        return Mask;
+        new WindowInteropHelper(Overlay).EnsureHandle();
+        Pool.Add(Overlay);
+        return Overlay;
     }
 
     /// <summary>
@@ -167,9 +167,9 @@ public sealed class ClickRippleOverlay : Window
     {
         // Iterates a copy because each Closed handler removes its window from Pool; Clear then
         // empties it even if a Close threw.
-        foreach (var Mask in Pool.ToList())
+        foreach (var Overlay in Pool.ToList())
         {
-            try { Mask.Close(); }
+            try { Overlay.Close(); }
             catch (System.InvalidOperationException) { }
         }
         Pool.Clear();
