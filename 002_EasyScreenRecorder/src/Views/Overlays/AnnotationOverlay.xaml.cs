@@ -286,14 +286,14 @@ namespace EasyScreenRecorder.Views.Overlays
                     };
                     break;
                 case AnnotationTool.Highlighter:
-                    double Marker = HighlighterSizes[_sizeLevel];
+                    double Highlighter = HighlighterSizes[_sizeLevel];
                     Ink.UseCustomCursor = false;
                     Ink.EditingMode = InkCanvasEditingMode.Ink;
                     Ink.DefaultDrawingAttributes = new DrawingAttributes
                     {
                         Color = _color,
-                        Width = Marker * 0.45,
-                        Height = Marker,
+                        Width = Highlighter * 0.45,
+                        Height = Highlighter,
                         FitToCurve = true,
                         IgnorePressure = true,
                         IsHighlighter = true,
