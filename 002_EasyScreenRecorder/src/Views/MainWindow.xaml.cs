@@ -64,9 +64,9 @@ public partial class MainWindow : AppWindow
             if (E.Source != TabMode)
                 return;
 
-            var recording = TabMode.SelectedIndex == 1;
-            RecordFooter.Visibility = recording ? Visibility.Collapsed : Visibility.Visible;
-            ScreenShotFooter.Visibility = recording ? Visibility.Visible : Visibility.Collapsed;
+            var screenshot = TabMode.SelectedIndex == 1;
+            RecordFooter.Visibility = screenshot ? Visibility.Collapsed : Visibility.Visible;
+            ScreenShotFooter.Visibility = screenshot ? Visibility.Visible : Visibility.Collapsed;
         };
         // Set after the handler above is attached so the footers follow the restored tab. Index 0
         // is the default, so only higher values need setting.
