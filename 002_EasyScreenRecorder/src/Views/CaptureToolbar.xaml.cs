@@ -413,7 +413,7 @@ namespace EasyScreenRecorder.Views {
       nint Own = new WindowInteropHelper(this).Handle;
       nint RegionSelector = ServiceProvider.Get<IRegionProvider>().Handle;
       // This bar and the region selector are not offered as targets.
-      AttachAbove(VideoSourcePickerWindow.BeginPickWindow(M => (nint)M.Handle != Own && (nint)M.Handle != RegionSelector,
+      AttachAbove(VideoSourcePickerWindow.BeginPickWindow(M => M.Handle != Own && M.Handle != RegionSelector,
         Window => OnWindowPicked(Id, Window)));
     }
 
