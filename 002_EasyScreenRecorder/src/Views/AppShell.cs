@@ -259,7 +259,7 @@ namespace EasyScreenRecorder.Views
             await TryExitAsync();
         }
 
-        private static bool IsToolbarWindow(Window W) => W is RegionSelector;
+        private static bool IsRegionSelector(Window W) => W is RegionSelector;
 
         // Returns false when the exit was aborted (declined, or another window
         // still refused to close) — callers must not start shutdown then.
@@ -347,7 +347,7 @@ namespace EasyScreenRecorder.Views
             // with it, which makes the late Close throw InvalidOperationException.
             foreach (var W in Application.Current.Windows
                 .OfType<Window>()
-                .Where(M => M != Main && !IsToolbarWindow(M))
+                .Where(M => M != Main && !IsRegionSelector(M))
                 .ToList()
                 .OrderBy(static M => M.Owner is null ? 0 : 1))
             {
@@ -365,7 +365,7 @@ namespace EasyScreenRecorder.Views
 
             // A window whose Closing handler cancelled is still visible, which aborts the exit.
             // RegionSelector windows were never closed, so they are ignored here too.
-            return !Application.Current.Windows.OfType<Window>().Any(M => M != Main && !IsToolbarWindow(M) && M.IsVisible);
+            return !Application.Current.Windows.OfType<Window>().Any(M => M != Main && !IsRegionSelector(M) && M.IsVisible);
         }
     }
 }
