@@ -712,8 +712,7 @@ namespace EasyScreenRecorder.Views.Editor
 
             if(_tool == EditorTool.Crop)
             {
-                Point clamped = ClampToImage(p);
-                _cropRect = new Rect(_dragStart, clamped);
+                _cropRect = new Rect(_dragStart, ClampToImage(p));
                 OverlayLayer.InvalidateVisual();
                 UpdateCropChip();
                 return;
@@ -1419,9 +1418,8 @@ namespace EasyScreenRecorder.Views.Editor
         {
             if(_selected == null || _dragging)
                 return;
-            Point to = Key == Key.Left ? new Point(-Step, 0) : Key == Key.Right ? new Point(Step, 0)
-                     : Key == Key.Up ? new Point(0, -Step) : new Point(0, Step);
-            Vector delta = to - new Point(0, 0);
+            Vector delta = Key == Key.Left ? new Vector(-Step, 0) : Key == Key.Right ? new Vector(Step, 0)
+                         : Key == Key.Up ? new Vector(0, -Step) : new Vector(0, Step);
             BeginChange();
             _selected.Move(delta);
             Redraw();
