@@ -109,11 +109,10 @@ namespace EasyScreenRecorder.Views.Editor
 			double width = Img.Width + 26;
 			double height = Img.Height + 26;
 
-			int off = _offset;
 			// If the window is larger than the working area, it is aligned to the area's edge
 			// instead of being centred.
-			Left = wl + Math.Max(0, (ww - width) / 2) + off;
-            Top = wt + Math.Max(0, (wh - height) / 2) + off;
+			Left = wl + Math.Max(0, (ww - width) / 2) + _offset;
+            Top = wt + Math.Max(0, (wh - height) / 2) + _offset;
 		}
 
 		private void OnSourceInitialized(object Sender, EventArgs E)
