@@ -204,10 +204,10 @@ namespace EasyScreenRecorder.Views
 			Dc.DrawRoundedRectangle(Fill, null, Bounds, 5, 5);
 			// A square patch on the side facing the range covers the rounded corners there, so the
 			// handle joins the range edge flush.
-			Rect Fill2 = IsLeft
+			Rect Patch = IsLeft
 				? new Rect(Bounds.Right - 5, Bounds.Top, 5, Bounds.Height)
 				: new Rect(Bounds.Left, Bounds.Top, 5, Bounds.Height);
-			Dc.DrawRectangle(Fill, null, Fill2);
+			Dc.DrawRectangle(Fill, null, Patch);
 
 			Pen Mark = new Pen(Brushes.White, 1.5);
 			Mark.Freeze();
