@@ -562,7 +562,7 @@ namespace EasyScreenRecorder.Views
                             {
                                 TabIndex = i,
                                 Title = block.Text,
-                                Element = block.Parent is DockPanel panel ? (FrameworkElement)panel : block,
+                                Element = block.Parent is DockPanel panel ? panel : block,
                             };
                             result.Add(lastHeader);
                             return;
