@@ -62,7 +62,7 @@ namespace EasyScreenRecorder.Tests
                 root = Path.GetDirectoryName(root);
             // Keys reached through values the code builds: theme names, delays, a method name.
             var keys = new List<string> { "ThemeDefault", "ThemeClaude", "Delay3s", "Delay5s", "Delay10s", "ShowUnavailable" };
-            foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "002_EasyScreenRecorder", "src"), "*.*", SearchOption.AllDirectories)
+            foreach (var file in Directory.EnumerateFiles(Path.Combine(root, "EasyScreenRecorder", "src"), "*.*", SearchOption.AllDirectories)
                 .Where(F => (F.EndsWith(".cs") || F.EndsWith(".xaml")) && !F.EndsWith("ProtectedStrings.cs") && !F.Contains(Path.DirectorySeparatorChar + "Loc" + Path.DirectorySeparatorChar)))
             {
                 var code = File.ReadAllText(file);

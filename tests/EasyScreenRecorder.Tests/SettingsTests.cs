@@ -87,7 +87,7 @@ namespace EasyScreenRecorder.Tests
             var root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "EasyScreenRecorder.sln")))
                 root = Path.GetDirectoryName(root);
-            var calls = Regex.Matches(File.ReadAllText(Path.Combine(root, "002_EasyScreenRecorder", "src", "Views", "SettingsWindow.xaml.cs")), @"\bs(?:\.(\w+))?\.ResetToDefault\(([^)]*)\)");
+            var calls = Regex.Matches(File.ReadAllText(Path.Combine(root, "EasyScreenRecorder", "src", "Views", "SettingsWindow.xaml.cs")), @"\bs(?:\.(\w+))?\.ResetToDefault\(([^)]*)\)");
             Assert.True(calls.Count > 15);
             foreach (Match call in calls)
                 ((SettingsSection)(call.Groups[1].Success ? typeof(Settings).GetProperty(call.Groups[1].Value).GetValue(s) : s))
